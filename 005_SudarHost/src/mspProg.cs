@@ -1,0 +1,258 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace SudarHost
+{
+    /// <summary>
+    /// Reflashes the device microcontroller from a hex text file through the device's mspSend.
+    /// </summary>
+    public class mspProg
+    {
+        Sudar s;
+
+        const ushort MSP_FLASH_INFO_ADDR = 0x1000;
+
+        public mspProg(Sudar s)
+        {
+            this.s = s;
+        }
+
+        /// <summary>
+        /// Parses a line of space-separated hex bytes; a double space gives an empty item and
+        /// Convert throws.
+        /// </summary>
+        ushort[] hexStringtoArray(string hexString)
+        {
+            hexString = hexString.TrimEnd(new char[] { ' ' });
+            string[] items = hexString.Split(new char[] { ' ' });
+            ushort[] hexUints = new ushort[items.Length];
+            for (int i = 0; i < items.Length; i++)
+                hexUints[i] = Convert.ToUInt16(items[i], 16);
+            return hexUints;
+        }
+
+        /// <summary>
+        /// Enter program mode, erase, unlock, send header, write each data line, then jump to the
+        /// reset-vector start address.
+        /// </summary>
+        public void mspprog(string filename, SudarFile.ProgressCallback progressCallback)
+        {
+            if (!File.Exists(filename))
+                throw new Exception("Failed to find file " + filename);
+
+            StreamReader sr = File.OpenText(filename);
+
+
+            try
+            {
+                uint addr = 0;
+                // work our way through it
+                ushort start_addr = 0;
+
+                FileInfo fi = new FileInfo(filename);
+                long fileLen = fi.Length;
+
+                string str;
+
+                EnterProgmode();
+
+
+                if (!erase())
+                    throw new Exception("MSP Erase Failed");
+                // Gives the erase time to finish before unlock is sent.
+                Thread.Sleep(60);
+                if (!unlock())
+                    throw new Exception("MSP unlock failed");
+
+                if (!sendhdr(filename))
+                    throw new Exception("MSP send header failed");
+
+                while ((str = sr.ReadLine()) != null)
+                {
+                    // Progress comes from reader position; a file under 100 bytes makes the
+                    // divisor zero.
+                    progressCallback("", (int)(sr.BaseStream.Position / (fileLen / 100)));
+
+                    // An empty line or a line starting with 'q' ends the file.
+                    if (str == "" || str[0] == 'q')
+                        break;
+
+                    if (str[0] == '@')
+                        addr = Convert.ToUInt16(str.Substring(1), 16);
+                    else
+                    {
+                        ushort[] s1 = hexStringtoArray(str);
+                        // Data at 0xFFFE is the reset vector; its two bytes, low byte first, give
+                        // the start address.
+                        if (addr == 0xFFFE)
+                            start_addr = (ushort)(s1[0] + (s1[1] << 8)); // copy start address for later
+                        if (!write((ushort)addr, s1))
+                            throw new Exception("MSP write failed");
+                        // The next line goes right after this one unless an '@' line sets a new
+                        // address.
+                        addr += (ushort)s1.Length;
+                    }
+                }
+                start(start_addr);
+
+            }
+            finally
+            {
+                sr.Close();
+                // Runs on failure too, so the progress display always ends at 100.
+                progressCallback("", 100);
+            }
+        }
+
+        /// <summary>
+        /// Writes marker words and the file name into the info flash segment at 0x1000.
+        /// </summary>
+        private bool sendhdr(string fileName)
+        {
+            ushort[] header = new ushort[6];
+
+            // The +1 allows for a terminator and the length is then made even; e.g. a 5-char name
+            // gives 6.
+            int fileNameLen = fileName.Length + 1; // need to allow for filename termination
+
+            if ((fileNameLen % 2) > 0)
+                fileNameLen++;
+
+            ushort[] buf = new ushort[fileNameLen + 12]; // one full packet + the filename len
+
+            header[0] = 123;   // we need some header words to tell download software
+            header[1] = 456;   // which device it is, what type of program   
+            header[2] = 789;   // basically anything
+            header[3] = 0x0ABC; // command 01
+            header[4] = 0x0def; // command 02
+            header[5] = (ushort)(fileNameLen);
+
+            int j = 0;
+            // now stuff this at the beginning of the buffer
+            // in little endian format
+            for (int i = 0; i < 6; i++)
+            {
+                // Each header word is split into two byte entries, low byte first.
+                buf[j++] = (ushort)(header[i] & 0xFF);
+                buf[j++] = (ushort)(header[i] >> 8);
+            }
+
+            for (int i = 0; i < fileName.Length; i++)
+                buf[j++] = (ushort)fileName[i];
+
+            return write(MSP_FLASH_INFO_ADDR, buf);
+        }
+
+
+
+        private bool erase()
+        {
+
+            // Header of 8 byte values: command 0x18, two equal length bytes, then address, count
+            // and flags.
+            ushort[] s2 = { 0x80, // no parameters
+                           0x0018, 
+                           0x0004, 
+                           0x0004, 
+                           0x0000, 
+                           0x0000, 
+                           0x0000, 
+                           0x0000 };  
+
+            return s.mspSend(s2);
+        }
+
+        private bool unlock()
+        {
+
+            // The 32 0xFF bytes are the unlock password sent with command 0x10.
+            ushort[] s2 = new ushort[8 + 32];
+            s2[0] = 0x80; // no parameters
+            s2[1] = 0x0010;
+            s2[2] = 0x0024;   //36 =16+16 (16=params
+            s2[3] = 0x0024;
+            s2[4] = 0x0000;   //8 bytes params
+            s2[5] = 0x0000;
+            s2[6] = 0x0000; // blk?
+            s2[7] = 0x0000; //flags
+            for (int i = 8; i < s2.Length; i++)
+                s2[i] = 0x00FF;  //32 bytes of 0xff
+            return s.mspSend(s2);
+
+        }
+
+        private bool write(ushort addr, ushort [] d)
+        {
+
+            ushort[] s2 = new ushort[8+d.Length];
+            s2[0] = 0x80; // no paramettes
+            s2[1] = 0x0012; 
+            // Length is the data bytes plus 4 for the address, count and flags bytes, given twice.
+            s2[2] = s2[3] =(ushort)(d.Length +4 + 0); // 2nd length is still in actual data
+            s2[4] = (ushort)(addr & 0x00FF); // first 2 bytes comprise the start address
+            s2[5] = (ushort)( addr >> 8); 
+            s2[6] = (ushort)d.Length; // and the number of bytes
+            s2[7] = (ushort)0x00; // flags -all zer0
+            for (int i = 0; i < d.Length; i++)
+                s2[i + 8] = d[i];
+
+            return s.mspSend(s2);
+
+        }
+
+        /// <summary>
+        /// Drives the test line in time with the user pressing the reset button, so the device
+        /// enters program mode.
+        /// </summary>
+        bool EnterProgmode()
+        {
+
+            s.mspSetTestVal(0);
+            s.mspSetTestDir(1);
+
+            MessageBox.Show("Press the reset button (for ST300 connect 9V), then click OK...", "", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            
+            s.mspSetTestVal(1);
+
+
+            Thread.Sleep(10);
+            s.mspSetTestVal(0);
+            Thread.Sleep(10);
+            s.mspSetTestVal(1);
+            Thread.Sleep(10);
+
+            MessageBox.Show("Release the reset button (disconnect 9V), then click OK...", "", MessageBoxButtons.OK, MessageBoxIcon.Information);
+
+            Thread.Sleep(10);
+
+
+            s.mspSetTestVal(0);
+            s.mspSetTestDir(0);
+
+            return true;
+
+        }
+
+        bool start(ushort addr)
+        {
+            // Command 0x1a starts execution at the address held in entries 4 and 5.
+            ushort[] s2 = {      0x80, // no parameters
+                                 0x001a,
+                                 0x0004,   //
+                                 0x0004, 
+                                 0x0000,    //5th and 6th bytes are the address n!b
+                                 0x0000, 
+                                 0x0000, 
+                                 0x0000,  //only bytes 5,6 of start address
+                           }; 
+        
+            s2[4]= (ushort)(addr & 0x00FF); // first 2 bytes comprise the start address
+            s2[5]= (ushort)( addr >> 8); 
+
+            return s.mspSend(s2);
+
+        }
+    }
+}
