@@ -9,7 +9,7 @@ namespace SudarHost
     /// </summary>
     public class HPNoiseFloorTest: ProdTest
     {
-        public override OiApiProxy.TestSubResult DoTest(Sudar sudar, string testName, double low, double high, string param1)
+        public override BubbleApiLib.bubbleApi.TestSubResult DoTest(Sudar sudar, string testName, double low, double high, string param1)
         {
             // Any failed setup step throws rather than returning a failing result.
             if (!sudar.AudioEnable(true))
@@ -42,7 +42,7 @@ namespace SudarHost
             // block is grabbed.
             System.Threading.Thread.Sleep(2200);
             GrabSample(sudar, 4096);
-            return new OiApiProxy.TestSubResult(testName, 1, low, high, LevelCheck(sudar));
+            return new BubbleApiLib.bubbleApi.TestSubResult(testName, low, high, LevelCheck(sudar));
         }
     }
 }

@@ -6,7 +6,7 @@ namespace SudarHost
 {
     public class ST600BattTestOld : ProdTest
     {
-		public override OiApiProxy.TestSubResult DoTest(Sudar sudar, string testName, double low, double high, string param1)
+		public override BubbleApiLib.bubbleApi.TestSubResult DoTest(Sudar sudar, string testName, double low, double high, string param1)
 		{
 			int maxChan = 12;
 
@@ -54,7 +54,7 @@ namespace SudarHost
 			}
 
 			// The result is fixed and does not depend on the channel flags.
-			return new OiApiProxy.TestSubResult(testName, 0, low, high, 0.0);
+			return new BubbleApiLib.bubbleApi.TestSubResult(testName, low, high, 0.0);
 		}
 
 
