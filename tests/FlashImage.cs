@@ -61,6 +61,8 @@ namespace Tests
             Sudar sudar = new Sudar();
             sudar.Open(SudarUsbIO.GetDeviceList()[0]);
             File.Delete(file);
+            Environment.SetEnvironmentVariable("SUDAR_CARD_PAGES", null);
+            Environment.SetEnvironmentVariable("SUDAR_FLASH_IMAGE", null);
             return sudar;
         }
     }
