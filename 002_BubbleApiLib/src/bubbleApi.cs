@@ -317,9 +317,9 @@ namespace BubbleApiLib
 
             if (hps.Count() < 1) throw new Exception("Operation failed,hydrophone not found");
 
-            // OrderBy is stable, so Last() picks the latest "Assigned Date", and among equal dates
+            // OrderBy is stable, so Last() picks the latest "Assigned" time, and among equal dates
             // the one returned last by the search.
-            JToken latestHydrophone = hps.OrderBy(hp => hp["Assigned Date"]).Last();
+            JToken latestHydrophone = hps.OrderBy(hp => hp["Assigned"]).Last();
 
 
             var calibrationParameters = SearchThing("Calibration", SearchType.equals, "Hydrophone Serial",latestHydrophone["Serial"].ToString());
