@@ -185,13 +185,13 @@ IResult Rows(string route, string field, string value)
 {
     lock (gate) return Json(Table(rec, route).Where(o => Text(o[field]) == value).ToList());
 }
-// One row by key; an unknown key answers an empty body.
+// One row by key; an unknown key answers an empty body (204: Mono keeps an unclosed empty 200 busy).
 IResult Row(string route, string field, string value)
 {
     lock (gate)
     {
         var o = Table(rec, route).FirstOrDefault(x => Text(x[field]) == value);
-        return o == null ? Results.Content("", "application/json") : Json(o);
+        return o == null ? Results.NoContent() : Json(o);
     }
 }
 // Replaces a row by key, keeping its key.
