@@ -63,7 +63,7 @@ namespace SudarHost
 
                 // Finds the first set bit of v from the top, which marks where the zero-run prefix
                 // ends.
-                for (z = 1, nbit = 1 << (l - 1); z <= l && ((v & nbit) == 0); z++, nbit >>= 1) ;
+                for (z = 1, nbit = 1L << (l - 1); z <= l && ((v & nbit) == 0); z++, nbit >>= 1) ;
 
                 if (z > l)
                 {
