@@ -21,8 +21,9 @@ namespace SudarHost
 				form.StartPosition = FormStartPosition.CenterScreen;
 				TextBox scanBox = new TextBox();
 				scanBox.SetBounds(10, 10, 280, 20);
-				Button ok = new Button { DialogResult = DialogResult.OK, Visible = false };
-				Button cancel = new Button { DialogResult = DialogResult.Cancel, Visible = false };
+				// Zero-sized rather than hidden: Enter and Escape click only a button that can be selected.
+				Button ok = new Button { DialogResult = DialogResult.OK, Size = System.Drawing.Size.Empty };
+				Button cancel = new Button { DialogResult = DialogResult.Cancel, Size = System.Drawing.Size.Empty };
 				form.Controls.AddRange(new Control[] { scanBox, ok, cancel });
 				form.AcceptButton = ok;
 				form.CancelButton = cancel;
