@@ -1,0 +1,17 @@
+using System;
+using System.Windows.Forms;
+
+namespace SudarHost
+{
+	static class Program
+	{
+		[STAThread]
+		static void Main()
+		{
+			// Before any form is made: it sets how the UI thread's exceptions are caught.
+			UnhandledExceptionHandler.UnhandledExceptionHandler.Init("SudarHost");
+			Application.EnableVisualStyles();
+			Application.Run(new MainForm());
+		}
+	}
+}
