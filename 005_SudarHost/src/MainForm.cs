@@ -266,7 +266,7 @@ namespace SudarHost
 			OpenFileDialog d = new OpenFileDialog { InitialDirectory = folderBox.Text, Filter = "Offloaded files (*.bin)|*.bin|All files|*.*" };
 			if (d.ShowDialog() != DialogResult.OK)
 			{
-				SetStatus("");
+				SetStatus("No file chosen");
 				return;
 			}
 			SudarProcessResult r = SudarDataProc.SudarFileDecoder.Decode(d.FileName);
@@ -280,7 +280,7 @@ namespace SudarHost
 			OpenFileDialog d = new OpenFileDialog { Filter = "Test sequences (*.txt)|*.txt|All files|*.*" };
 			if (d.ShowDialog() != DialogResult.OK)
 			{
-				SetStatus("");
+				SetStatus("No file chosen");
 				return;
 			}
 			resultBox.Items.Clear();
