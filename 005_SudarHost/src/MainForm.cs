@@ -237,7 +237,7 @@ namespace SudarHost
 		void Delete()
 		{
 			SudarFile f = SelectedFile();
-			if (f == null || MessageBox.Show("Delete " + f.description + "?", "Delete", MessageBoxButtons.YesNo) != DialogResult.Yes)
+			if (f == null || Refused(MessageBox.Show("Delete " + f.description + "?", "Delete", MessageBoxButtons.YesNo) != DialogResult.Yes, "Not deleted"))
 				return;
 			f.Delete(sudar);
 			ReadFiles();
@@ -245,7 +245,7 @@ namespace SudarHost
 
 		void Format()
 		{
-			if (NotConnected() || MessageBox.Show("Erase every file on the card?", "Format card", MessageBoxButtons.YesNo) != DialogResult.Yes)
+			if (NotConnected() || Refused(MessageBox.Show("Erase every file on the card?", "Format card", MessageBoxButtons.YesNo) != DialogResult.Yes, "Not formatted"))
 				return;
 			SudarFile.FormatFS(sudar, Progress);
 			ReadFiles();
@@ -277,7 +277,7 @@ namespace SudarHost
 		{
 			if (NotConnected())
 				return;
-			OpenFileDialog d = new OpenFileDialog { Filter = "Test sequences (*.txt)|*.txt|All files|*.*" };
+			OpenFileDialog d = new OpenFileDialog { InitialDirectory = Path.GetDirectoryName(Application.ExecutablePath), Filter = "Test sequences (*.txt)|*.txt|All files|*.*" };
 			if (d.ShowDialog() != DialogResult.OK)
 			{
 				SetStatus("No file chosen");
@@ -287,6 +287,8 @@ namespace SudarHost
 			List<TestSubResult> results = new ProdTestSequence(d.FileName).Run(sudar, SetStatus, Progress);
 			foreach (TestSubResult r in results)
 				resultBox.Items.Add(string.Format("{0}: {1} ({2} .. {3}) {4}", r.name, r.testValue, r.lowLimit, r.highLimit, r.testResult ? "pass" : "FAIL"));
+			// A step may have given the recorder a new serial or firmware.
+			ShowInfo();
 			SetStatus(string.Format("{0} step(s) run, {1}, results posted", results.Count, results.TrueForAll(r => r.testResult) ? "all passed" : "some failed"));
 		}
 
