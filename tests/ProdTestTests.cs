@@ -7,6 +7,10 @@ using Newtonsoft.Json.Linq;
 using SudarHost;
 using Xunit;
 
+// bubbleApi.Instance is one per process: BubbleApiTests swap it for a logged-out one for a moment, and
+// these tests post through it, so test classes take turns rather than run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     // Production test sequences on the recorder stand-in, posting to the Bubble stand-in (stubs/start).
