@@ -6,7 +6,7 @@ namespace Tests
 {
     /// <summary>
     /// A recorder flash image of 512-byte pages, one block per page, 100 blocks per file boundary:
-    /// block headers are made and CRC'd with the program's own Serializer and Crc.
+    /// block headers are made by the image maker of stubs/RecorderImage.
     /// </summary>
     class FlashImage
     {
@@ -23,23 +23,10 @@ namespace Tests
         /// <summary>Writes a recording of n blocks from page on; gives the payload of its blocks.</summary>
         public byte[] Recording(uint page, int n, bool v2, uint time, uint serialNo = 0)
         {
-            Serializer se = new Serializer(EndianMode.BIG_16BIT);
             MemoryStream payload = new MemoryStream();
             for (uint b = page; b < page + n; b++)
             {
-                byte[] h;
-                if (v2)
-                {
-                    var hv2 = new SudarFile.BlockHeaderV2 { id = 0x6ABC, fileStartBlock = page, blockNumber = b, blockLength = PageSize, timeUS = time, serialNo = serialNo };
-                    hv2.Crc = Crc.crc.calc(se.Serialize(hv2), 28);
-                    h = se.Serialize(hv2);
-                }
-                else
-                {
-                    var hv1 = new SudarFile.BlockHeaderV1 { id = 0x5ABC, fileStartBlock = page, blockNumber = b, blockLength = PageSize, timeUS = time };
-                    hv1.Crc = Crc.crc.calc(se.Serialize(hv1), 20);
-                    h = se.Serialize(hv1);
-                }
+                byte[] h = RecorderImage.ImageMaker.Header(v2, page, b, PageSize, time, serialNo);
                 h.CopyTo(image, b * PageSize);
                 for (int i = h.Length; i < PageSize; i++)
                 {

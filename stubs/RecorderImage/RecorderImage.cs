@@ -270,7 +270,6 @@ namespace RecorderImage
         {
             uint blockBytes = pagesPerBlock * PageSize;
             MemoryStream img = new MemoryStream();
-            Serializer se = new Serializer(EndianMode.BIG_16BIT);
             uint block = blocksPerFile;
             for (int n = 0; n < files.Count; n++)
             {
@@ -280,19 +279,7 @@ namespace RecorderImage
                 {
                     int hdr = n % 2 == 0 ? 24 : 32;
                     int len = (int)Math.Min(blockBytes - hdr, data.Length - pos);
-                    byte[] b;
-                    if (hdr == 24)
-                    {
-                        SudarFile.BlockHeaderV1 h = new SudarFile.BlockHeaderV1 { id = 0x5ABC, fileStartBlock = startBlock, blockNumber = block, blockLength = (uint)(hdr + len), timeUS = files[n].time };
-                        h.Crc = Crc.crc.calc(se.Serialize(h), hdr - sizeof(uint));
-                        b = se.Serialize(h);
-                    }
-                    else
-                    {
-                        SudarFile.BlockHeaderV2 h = new SudarFile.BlockHeaderV2 { id = 0x6ABC, fileStartBlock = startBlock, blockNumber = block, blockLength = (uint)(hdr + len), timeUS = files[n].time, serialNo = DemoSerial };
-                        h.Crc = Crc.crc.calc(se.Serialize(h), hdr - sizeof(uint));
-                        b = se.Serialize(h);
-                    }
+                    byte[] b = Header(hdr == 32, startBlock, block, (uint)(hdr + len), files[n].time, DemoSerial);
                     Erase(img, block * blockBytes);
                     img.Write(b, 0, b.Length);
                     img.Write(data, pos, len);
@@ -302,6 +289,23 @@ namespace RecorderImage
             }
             Erase(img, block * blockBytes);
             return img.ToArray();
+        }
+
+        /// <summary>
+        /// A V1 (24-byte) or V2 (32-byte) block header, CRC'd with the program's own Serializer and Crc.
+        /// </summary>
+        public static byte[] Header(bool v2, uint startBlock, uint block, uint length, uint time, uint serialNo)
+        {
+            Serializer se = new Serializer(EndianMode.BIG_16BIT);
+            if (!v2)
+            {
+                SudarFile.BlockHeaderV1 h = new SudarFile.BlockHeaderV1 { id = 0x5ABC, fileStartBlock = startBlock, blockNumber = block, blockLength = length, timeUS = time };
+                h.Crc = Crc.crc.calc(se.Serialize(h), 24 - sizeof(uint));
+                return se.Serialize(h);
+            }
+            SudarFile.BlockHeaderV2 h2 = new SudarFile.BlockHeaderV2 { id = 0x6ABC, fileStartBlock = startBlock, blockNumber = block, blockLength = length, timeUS = time, serialNo = serialNo };
+            h2.Crc = Crc.crc.calc(se.Serialize(h2), 32 - sizeof(uint));
+            return se.Serialize(h2);
         }
 
         static void Erase(MemoryStream img, long upTo)
