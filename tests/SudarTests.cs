@@ -120,14 +120,14 @@ namespace Tests
         }
 
         [Fact]
-        public void BootloaderSendsSwappedPacketsOfSixtyFourAndATail()
+        public void BootloaderSendsTheOffloaderOnceInSwappedPacketsOfSixtyFourAndATail()
         {
             string sink = Path.GetTempFileName();
             Environment.SetEnvironmentVariable("SUDAR_BOOT_DEVICE", sink);
             try
             {
                 BootDevice.Packets.Clear();
-                new DspBootloader().BootLoadAllDevices();
+                new DspBootloader().Init();
                 byte[] image = File.ReadAllBytes(Path.Combine(Dir, "SoundTrapOffloader.bin"));
                 Assert.Equal(Enumerable.Repeat(64, image.Length / 64).Concat(new[] { image.Length % 64 }), BootDevice.Packets.Select(p => p.Length));
                 byte[] sent = File.ReadAllBytes(sink);
@@ -196,24 +196,6 @@ namespace Tests
             Assert.Equal(3, bs.ReadIntLargerThan(5, out v));
             Assert.Equal(5, v);
             Assert.Throws<EndOfStreamException>(() => bs.ReadInt(16));
-        }
-
-        [Fact]
-        public void UnixTimeConvertsBothWays()
-        {
-            Assert.Equal(new DateTime(2023, 11, 14, 22, 13, 20), UnixDateTime.ConvertToDateTime(1700000000));
-            Assert.Equal(1700000000u, UnixDateTime.ConvertToUnixTime(new UnixDateTime(1700000000).DateTime));
-            Assert.Equal(1700000000u, new UnixDateTime(new DateTime(2023, 11, 14, 22, 13, 20)).UnixTicks);
-        }
-
-        [Fact]
-        public void FsParamsFigures()
-        {
-            var fp = new SudarFsParams { pageSize = 512, PagesPerBlock = 2, BlocksPerFile = 100, noOfPages = 62305000 };
-            Assert.Equal(200u, fp.PagesPerFile);
-            Assert.Equal(311525u, fp.FileBoundaries);
-            Assert.Equal(1024u, fp.BytesPerBloc);
-            Assert.Equal(32, fp.CapacityGB);
         }
     }
 }

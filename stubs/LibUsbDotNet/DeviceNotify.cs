@@ -1,7 +1,7 @@
-// Stands in for the device-notification part of the LibUsbDotNet library: the simulated devices are
-// attached from the start, so each is announced with DeviceArrival when the notifier is switched on.
+// Stands in for the device-notification part of the LibUsbDotNet library. The notifier reports changes
+// only (a device plugged in or taken out while it runs); the simulated devices are attached from the
+// start, so switching it on announces nothing.
 using System;
-using LibUsbDotNet.Main;
 
 namespace LibUsbDotNet.DeviceNotify
 {
@@ -34,30 +34,9 @@ namespace LibUsbDotNet.DeviceNotify
 
         class Notifier : IDeviceNotifier
         {
-            bool enabled;
+            public event EventHandler<DeviceNotifyEventArgs> OnDeviceNotify { add { } remove { } }
 
-            public event EventHandler<DeviceNotifyEventArgs> OnDeviceNotify;
-
-            public bool Enabled
-            {
-                get { return enabled; }
-                set
-                {
-                    bool switchedOn = value && !enabled;
-                    enabled = value;
-                    if (switchedOn && OnDeviceNotify != null)
-                    {
-                        foreach (UsbRegistry reg in UsbDevice.AllDevices)
-                        {
-                            OnDeviceNotify(this, new DeviceNotifyEventArgs
-                            {
-                                Device = new UsbDeviceNotifyInfo { IdVendor = reg.Vid, IdProduct = reg.Pid },
-                                EventType = EventType.DeviceArrival
-                            });
-                        }
-                    }
-                }
-            }
+            public bool Enabled { get; set; }
         }
     }
 }
