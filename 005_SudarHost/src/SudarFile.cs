@@ -460,9 +460,7 @@ namespace SudarHost
 					TimeSpan ts = DateTime.Now - startTime;
 					double MbsPerSecond = (double)totalNoOfBytes/(ts.TotalSeconds * 1024 * 1024);
 					
-					// blocks / 100 is zero for files under 100 blocks, which makes this throw; the
-					// resulting exception is reported as an unhandled-exception result.
-					percentSoFar = (int)(blockOffset / (blocks/100));
+					percentSoFar = (int)(blockOffset * 100 / blocks);
 					
 					// The callback runs only when progress rises by at least two percent, which
 					// limits UI updates.
