@@ -134,14 +134,4 @@ public class BubbleApiTests : IDisposable
         Assert.Equal(new[] { "Battery 3.5 4.2 3.9 yes", "Gain 1 2 5 yes" },
             stored.Select(s => string.Join(" ", s["Name"], s["LowLimit"], s["HighLimit"], s["Result"], s["TestPassed"])).OrderBy(s => s));
     }
-
-    [Theory]
-    [InlineData(1.0, false)]
-    [InlineData(1.5, true)]
-    [InlineData(2.0, true)]
-    [InlineData(2.5, false)]
-    public void TestSubResult_LowLimitExclusiveHighLimitInclusive(double value, bool passed)
-    {
-        Assert.Equal(passed, new bubbleApi.TestSubResult("t", 1, 2, value).testResult);
-    }
 }

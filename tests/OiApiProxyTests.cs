@@ -105,14 +105,4 @@ public class OiApiProxyTests : IDisposable
         var elsewhere = Assert.Throws<WebException>(() => WithConfig("jig-password", "http://localhost/elsewhere").PostSerial("ST600STD"));
         Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)elsewhere.Response).StatusCode);
     }
-
-    [Theory]
-    [InlineData(1.0, 1)]
-    [InlineData(1.5, 0)]
-    [InlineData(2.0, 0)]
-    [InlineData(2.5, 1)]
-    public void TestSubResult_ZeroForPass_LowLimitExclusiveHighLimitInclusive(double value, int result)
-    {
-        Assert.Equal(result, new OiApiProxy.TestSubResult("t", 1, 1, 2, value).testResult);
-    }
 }

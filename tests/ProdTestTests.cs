@@ -63,7 +63,7 @@ namespace Tests
         {
             string name = "Quick" + Guid.NewGuid().ToString("N");
             var results = Run(name,
-                "SerialNoTest,Serial,0,99999,",
+                "SerialNoTest,Serial,0," + sudar.SerialNumber + ",",   // the high limit is inclusive
                 "TemperatureSensorTest,Temperature,10,40,",
                 "BatteryVoltageTest,Battery,4,4.3,",
                 "CalLevelTest,Cal level high gain,-14,-8,1",

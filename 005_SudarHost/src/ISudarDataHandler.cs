@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace SudarHost
 {
 	/// <summary>
@@ -10,7 +8,6 @@ namespace SudarHost
 		string FileType { get; }
 		void Init(LogFileStream log, string innerXml, int id);
 		void ProcessChunk(SudarFile.ChunkHeader ch, ref byte[] buf);
-		void SetTags(List<string> tags);
 		void Close();
 	}
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 
@@ -13,7 +12,6 @@ namespace SudarHost
     {
         WavFileWriter wav;
         string fileName;
-        int id;
         uint sampleRate;
         ushort nchan = 1;
 
@@ -43,13 +41,8 @@ namespace SudarHost
                 wav.Close();
         }
 
-        public void SetTags(List<string> tags)
-        {
-        }
-
         public void Init(LogFileStream log, string innerXml, int id)
         {
-            this.id = id;
             XmlDocument ld = new XmlDocument();
             ld.XmlResolver = null;
             ld.LoadXml(innerXml);
