@@ -23,6 +23,16 @@ namespace Tests
 
         public ProdTestTests()
         {
+            LogIn();
+            // A recorder with an erased card of the nominal size.
+            Environment.SetEnvironmentVariable("SUDAR_FLASH_IMAGE", null);
+            Environment.SetEnvironmentVariable("SUDAR_CARD_PAGES", null);
+            sudar = new Sudar();
+            sudar.Open(SudarUsbIO.GetDeviceList()[0]);
+        }
+
+        internal static void LogIn()
+        {
             // bubbleApi logs in from bubble.dat in the current folder: the stand-in's account.
             if (!bubbleApi.Instance.LoggedIn)
             {
@@ -33,11 +43,6 @@ namespace Tests
                 try { bubbleApi.Instance.Login(); }
                 finally { Environment.CurrentDirectory = oldDir; }
             }
-            // A recorder with an erased card of the nominal size.
-            Environment.SetEnvironmentVariable("SUDAR_FLASH_IMAGE", null);
-            Environment.SetEnvironmentVariable("SUDAR_CARD_PAGES", null);
-            sudar = new Sudar();
-            sudar.Open(SudarUsbIO.GetDeviceList()[0]);
         }
 
         public void Dispose()

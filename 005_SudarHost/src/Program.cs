@@ -1,6 +1,9 @@
 using System;
 using System.Windows.Forms;
 
+// Util and ZebraPrint are internal; the label tests call them as the main window does.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 namespace SudarHost
 {
 	static class Program
