@@ -142,60 +142,70 @@ namespace RennoBex
 
         /// <summary>
         /// Replaces or adds each tag in the Vorbis comment block of an existing file, keeping the
-        /// file's stats. The iterator is deleted only when every step succeeds.
+        /// file's stats. The iterator and the block copy are deleted whether or not every step
+        /// succeeds.
         /// </summary>
         public unsafe void UpdateTags(string fileName, string[] tags)
         {
 
             IntPtr iterator = FLAC__metadata_simple_iterator_new();
-            if(!FLAC__metadata_simple_iterator_init(iterator, fileName, false, true))
+            FLAC__StreamMetadata* tagsBlock = null;
+            try
             {
-                throw new Exception("failed to init flac iterator");
-            }
-            if(!FLAC__metadata_simple_iterator_is_writable(iterator))
-            {
-                throw new Exception("Flac file not writable");
-            }
-
-            // The iterator starts on STREAMINFO, so it advances before checking the type. If the
-            // file has no Vorbis comment block, next eventually returns false and the method
-            // throws.
-            do
-            {
-                if(!FLAC__metadata_simple_iterator_next(iterator))
+                if(!FLAC__metadata_simple_iterator_init(iterator, fileName, false, true))
                 {
-                    throw new Exception("cant find flac tags");
+                    throw new Exception("failed to init flac iterator");
+                }
+                if(!FLAC__metadata_simple_iterator_is_writable(iterator))
+                {
+                    throw new Exception("Flac file not writable");
+                }
+
+                // The iterator starts on STREAMINFO, so it advances before checking the type. If the
+                // file has no Vorbis comment block, next eventually returns false and the method
+                // throws.
+                do
+                {
+                    if(!FLAC__metadata_simple_iterator_next(iterator))
+                    {
+                        throw new Exception("cant find flac tags");
+                    }
+                }
+                while(FLAC__metadata_simple_iterator_get_block_type(iterator) != FLAC__MetadataType.FLAC__METADATA_TYPE_VORBIS_COMMENT);
+
+
+                tagsBlock = FLAC__metadata_simple_iterator_get_block(iterator);
+                FLAC__StreamMetadata_VorbisComment_Entry entry = new FLAC__StreamMetadata_VorbisComment_Entry();
+
+                foreach (string tag in tags)
+                {
+                    // The length is in UTF-8 bytes, not chars, to match the LPUTF8Str marshalling of
+                    // entry.
+                    entry.length = (uint)Encoding.UTF8.GetByteCount(tag);
+                    entry.entry = tag;
+                    // With all set to true, every existing entry with the same field name is replaced,
+                    // and the tag is appended if the name is absent. With copy set to true, libFLAC
+                    // keeps its own copy of the marshalled string. Tags are expected in "NAME=value"
+                    // form.
+                    if (FLAC__metadata_object_vorbiscomment_replace_comment(tagsBlock, entry, true, true) != 1)
+                    {
+                        throw new Exception("Failed to append tag to flac file");
+                    }
+                }
+
+                // Writes the edited block back into the file, using padding if the new block is
+                // larger.
+                if(!FLAC__metadata_simple_iterator_set_block(iterator, tagsBlock, true))
+                {
+                    throw new Exception("Failed to set meta data");
                 }
             }
-            while(FLAC__metadata_simple_iterator_get_block_type(iterator) != FLAC__MetadataType.FLAC__METADATA_TYPE_VORBIS_COMMENT);
-
-
-            FLAC__StreamMetadata* tagsBlock = FLAC__metadata_simple_iterator_get_block(iterator);
-            FLAC__StreamMetadata_VorbisComment_Entry entry = new FLAC__StreamMetadata_VorbisComment_Entry();
-
-            foreach (string tag in tags)
+            finally
             {
-                // The length is in UTF-8 bytes, not chars, to match the LPUTF8Str marshalling of
-                // entry.
-                entry.length = (uint)Encoding.UTF8.GetByteCount(tag);
-                entry.entry = tag;
-                // With all set to true, every existing entry with the same field name is replaced,
-                // and the tag is appended if the name is absent. With copy set to true, libFLAC
-                // keeps its own copy of the marshalled string. Tags are expected in "NAME=value"
-                // form.
-                if (FLAC__metadata_object_vorbiscomment_replace_comment(tagsBlock, entry, true, true) != 1)
-                {
-                    throw new Exception("Failed to append tag to flac file");
-                }
+                if (tagsBlock != null)
+                    FLAC__metadata_object_delete(tagsBlock);
+                FLAC__metadata_simple_iterator_delete(iterator);
             }
-
-            // Writes the edited block back into the file, using padding if the new block is
-            // larger. The block returned by get_block is not freed here.
-            if(!FLAC__metadata_simple_iterator_set_block(iterator, tagsBlock, true))
-            {
-                throw new Exception("Failed to set meta data");
-            }
-            FLAC__metadata_simple_iterator_delete(iterator);
 
 
         }
@@ -246,16 +256,22 @@ namespace RennoBex
         {
 
             // Finishing flushes the last frames and rewrites STREAMINFO. The encoder and metadata
-            // are freed only on success, so a failed finish leaves them allocated.
-            if (FLAC__stream_encoder_finish(e) != 1)
+            // are freed whether or not it succeeds.
+            try
             {
-                throw new Exception("Failed to close flac file");
+                if (FLAC__stream_encoder_finish(e) != 1)
+                {
+                    throw new Exception("Failed to close flac file");
+                }
             }
-            FLAC__stream_encoder_delete(e);
-            // The metadata objects are freed only after finish, because the encoder reads them up
-            // to that point.
-            FLAC__metadata_object_delete(tagObject);
-            FLAC__metadata_object_delete(padding);
+            finally
+            {
+                FLAC__stream_encoder_delete(e);
+                // The metadata objects are freed only after finish, because the encoder reads them up
+                // to that point.
+                FLAC__metadata_object_delete(tagObject);
+                FLAC__metadata_object_delete(padding);
+            }
 
 
         }
