@@ -67,7 +67,7 @@ namespace BubbleApiLib
             request.ContentType = "application/json; charset=utf-8";
             request.Timeout = bubbleTimeOut;
             
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             
             var stream = response.GetResponseStream();
             var sr = new StreamReader(stream);
@@ -86,7 +86,7 @@ namespace BubbleApiLib
             request.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + this.token);
             request.Timeout = bubbleTimeOut;
 
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 HttpReply<T> responseObject = JsonConvert.DeserializeObject<HttpReply<T>>(new StreamReader(response.GetResponseStream()).ReadToEnd());
                 // Any status other than "success" is turned into an exception, so callers only
                 // ever receive the response payload.
@@ -132,7 +132,7 @@ namespace BubbleApiLib
             request.ContentType = "application/json; charset=utf-8";
             request.Timeout = bubbleTimeOut;
           
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
             var stream = response.GetResponseStream();
             var sr = new StreamReader(stream);
@@ -162,7 +162,7 @@ namespace BubbleApiLib
             request.ContentType = "application/json; charset=utf-8";
             request.Timeout = bubbleTimeOut;
            
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
             var stream = response.GetResponseStream();
             var sr = new StreamReader(stream);
@@ -181,7 +181,7 @@ namespace BubbleApiLib
             request.ContentType = "application/json; charset=utf-8";
             request.Timeout = bubbleTimeOut;
             
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
             var stream = response.GetResponseStream();
             var sr = new StreamReader(stream);
@@ -201,17 +201,15 @@ namespace BubbleApiLib
             request.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + token);
             request.Timeout = bubbleTimeOut;
           
-            // ASCII encoding turns any non-ASCII character into '?', so the body should be
-            // ASCII-only JSON. ContentLength is set from the encoded bytes, not from the string
-            // length.
-            byte[] data = Encoding.ASCII.GetBytes(patch);
+            // ContentLength is set from the encoded bytes, not from the string length.
+            byte[] data = Encoding.UTF8.GetBytes(patch);
             request.ContentLength = data.Length;
 
             Stream str = request.GetRequestStream();
             str.Write(data, 0, data.Length);
             str.Close();
 
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
             // Only 204 No Content counts as success. Error statuses make GetResponse throw a
             // WebException before this check is reached.
@@ -228,13 +226,13 @@ namespace BubbleApiLib
             request.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + token);
             request.Timeout = bubbleTimeOut;
         
-            Byte[] data = Encoding.ASCII.GetBytes(thing);
+            Byte[] data = Encoding.UTF8.GetBytes(thing);
             request.ContentLength = data.Length;
 
             Stream str = request.GetRequestStream();
             str.Write(data, 0, data.Length);
             str.Close();
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
             Dictionary<string, string> response_result = JsonConvert.DeserializeObject<Dictionary<string, string>>(new StreamReader(response.GetResponseStream()).ReadToEnd());
             // The server's JSON reply must contain an "id" field, which becomes the new object's
