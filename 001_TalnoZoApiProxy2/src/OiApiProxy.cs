@@ -259,9 +259,8 @@ namespace TalnoZo.ApiProxy2
             postDictionary.Add("scope", "openid name given_name email role");
             string jsonPostData = JsonConvert.SerializeObject(postDictionary);
 
-            // ASCII encoding turns any non-ASCII character in the credentials or payload into '?'.
             // ContentLength must match the encoded byte count, not the string length.
-            byte[] byteArray = Encoding.ASCII.GetBytes(jsonPostData);
+            byte[] byteArray = Encoding.UTF8.GetBytes(jsonPostData);
             request.ContentLength = byteArray.Length;
 
             // Write the byte array that contains the json data to the request stream
@@ -270,7 +269,7 @@ namespace TalnoZo.ApiProxy2
             dataStream.Close(); 
 
             // get the response, returns data in JSON format
-            var response = (HttpWebResponse)request.GetResponse();
+            using var response = (HttpWebResponse)request.GetResponse();
             var reader1 = new StreamReader(response.GetResponseStream());
             string j_response = reader1.ReadToEnd();
 
@@ -320,7 +319,7 @@ namespace TalnoZo.ApiProxy2
             request.Timeout = requestTimeout;
             // This second assignment replaces the content type set above.
             request.ContentType = "text/json";
-            var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
+            using var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
 
             List<Model> models = JsonConvert.DeserializeObject<List<Model>>(streamReader.ReadToEnd());
             if (models.Count == 0)
@@ -350,7 +349,7 @@ namespace TalnoZo.ApiProxy2
             request.Timeout = requestTimeout;
             request.ContentType = "text/json";
 
-            var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
+            using var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
             List<Device> devices = JsonConvert.DeserializeObject<List<Device>>(streamReader.ReadToEnd());
             if (devices != null)
             {
@@ -378,7 +377,7 @@ namespace TalnoZo.ApiProxy2
             request.Timeout = requestTimeout;
             request.ContentType = "text/json";
 
-            var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
+            using var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
             return JsonConvert.DeserializeObject<List<Calibration>>(streamReader.ReadToEnd());
         }
 
@@ -403,14 +402,14 @@ namespace TalnoZo.ApiProxy2
             serial.Model = modelCode;
 
             string json = JsonConvert.SerializeObject(serial);
-            byte[] byteArray = Encoding.ASCII.GetBytes(json);
+            byte[] byteArray = Encoding.UTF8.GetBytes(json);
             request.ContentLength = byteArray.Length;
 
             var dataStream = request.GetRequestStream();
             dataStream.Write(byteArray, 0, byteArray.Length);
             dataStream.Close();
 
-            var response = (HttpWebResponse)request.GetResponse();
+            using var response = (HttpWebResponse)request.GetResponse();
             var streamReader = new StreamReader(response.GetResponseStream());
             string responseStr = streamReader.ReadToEnd();
 
@@ -448,14 +447,14 @@ namespace TalnoZo.ApiProxy2
 
             string json = JsonConvert.SerializeObject(device);
 
-            byte[] byteArray = Encoding.ASCII.GetBytes(json);
+            byte[] byteArray = Encoding.UTF8.GetBytes(json);
             request.ContentLength = byteArray.Length;
 
             var dataStream = request.GetRequestStream();
             dataStream.Write(byteArray, 0, byteArray.Length);
             dataStream.Close();
 
-            var response = (HttpWebResponse)request.GetResponse();
+            using var response = (HttpWebResponse)request.GetResponse();
             var streamReader = new StreamReader(response.GetResponseStream());
             string responseStr = streamReader.ReadToEnd();
 
@@ -518,14 +517,14 @@ namespace TalnoZo.ApiProxy2
 
             string json = JsonConvert.SerializeObject(calibration);
 
-            byte[] byteArray = Encoding.ASCII.GetBytes(json);
+            byte[] byteArray = Encoding.UTF8.GetBytes(json);
             request.ContentLength = byteArray.Length;
 
             var dataStream = request.GetRequestStream();
             dataStream.Write(byteArray, 0, byteArray.Length);
             dataStream.Close();
 
-            var response = (HttpWebResponse)request.GetResponse();
+            using var response = (HttpWebResponse)request.GetResponse();
             var streamReader = new StreamReader(response.GetResponseStream());
             string responseStr = streamReader.ReadToEnd();
 
@@ -581,14 +580,14 @@ namespace TalnoZo.ApiProxy2
 
             string json = JsonConvert.SerializeObject(prodtestresult);
 
-            byte[] byteArray = Encoding.ASCII.GetBytes(json);
+            byte[] byteArray = Encoding.UTF8.GetBytes(json);
             request.ContentLength = byteArray.Length;
 
             var dataStream = request.GetRequestStream();
             dataStream.Write(byteArray, 0, byteArray.Length);
             dataStream.Close();
 
-            var response = (HttpWebResponse)request.GetResponse();
+            using var response = (HttpWebResponse)request.GetResponse();
             var streamReader = new StreamReader(response.GetResponseStream());
             string responseStr = streamReader.ReadToEnd();
 
@@ -631,14 +630,14 @@ namespace TalnoZo.ApiProxy2
 
             string json = JsonConvert.SerializeObject(prodtestsubresult);
 
-            byte[] byteArray = Encoding.ASCII.GetBytes(json);
+            byte[] byteArray = Encoding.UTF8.GetBytes(json);
             request.ContentLength = byteArray.Length;
 
             var dataStream = request.GetRequestStream();
             dataStream.Write(byteArray, 0, byteArray.Length);
             dataStream.Close();
 
-            var response = (HttpWebResponse)request.GetResponse();
+            using var response = (HttpWebResponse)request.GetResponse();
             var streamReader = new StreamReader(response.GetResponseStream());
             string responseStr = streamReader.ReadToEnd();
 
@@ -669,14 +668,14 @@ namespace TalnoZo.ApiProxy2
             hp.Model = modelCode;
 
             string json = JsonConvert.SerializeObject(hp);
-            byte[] byteArray = Encoding.ASCII.GetBytes(json);
+            byte[] byteArray = Encoding.UTF8.GetBytes(json);
             request.ContentLength = byteArray.Length;
 
             var dataStream = request.GetRequestStream();
             dataStream.Write(byteArray, 0, byteArray.Length);
             dataStream.Close();
 
-            var response = (HttpWebResponse)request.GetResponse();
+            using var response = (HttpWebResponse)request.GetResponse();
             var streamReader = new StreamReader(response.GetResponseStream());
             string responseStr = streamReader.ReadToEnd();
 
@@ -699,7 +698,7 @@ namespace TalnoZo.ApiProxy2
             request.Method = "GET";
             request.Timeout = requestTimeout;
             request.ContentType = "text/json";
-            var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
+            using var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
 
             Hydrophone hp = JsonConvert.DeserializeObject<Hydrophone>(streamReader.ReadToEnd());
             // A missing hydrophone is expected to deserialize to null.
@@ -719,14 +718,15 @@ namespace TalnoZo.ApiProxy2
             request1.ContentType = "text/json";
             
             string json = JsonConvert.SerializeObject(hp);
-            byte[] byteArray = Encoding.ASCII.GetBytes(json);
+            byte[] byteArray = Encoding.UTF8.GetBytes(json);
             request1.ContentLength = byteArray.Length;
 
             var dataStream = request1.GetRequestStream();
             dataStream.Write(byteArray, 0, byteArray.Length);
             dataStream.Close();
             // As with the device PUT, only 204 counts as success.
-            if( (request1.GetResponse() as HttpWebResponse).StatusCode != HttpStatusCode.NoContent)
+            using var response1 = (HttpWebResponse)request1.GetResponse();
+            if( response1.StatusCode != HttpStatusCode.NoContent)
             {
                 throw new Exception("Failed to assign hydrophone");
             }
@@ -749,7 +749,7 @@ namespace TalnoZo.ApiProxy2
             request.Method = "GET";
             request.Timeout = requestTimeout;
             request.ContentType = "text/json";
-            var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
+            using var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
 
             Hydrophone hp = JsonConvert.DeserializeObject<Hydrophone>(streamReader.ReadToEnd());
             if (hp == null)
@@ -788,14 +788,14 @@ namespace TalnoZo.ApiProxy2
 
             string json = JsonConvert.SerializeObject(calibration);
 
-            byte[] byteArray = Encoding.ASCII.GetBytes(json);
+            byte[] byteArray = Encoding.UTF8.GetBytes(json);
             request.ContentLength = byteArray.Length;
 
             var dataStream = request.GetRequestStream();
             dataStream.Write(byteArray, 0, byteArray.Length);
             dataStream.Close();
 
-            var response = (HttpWebResponse)request.GetResponse();
+            using var response = (HttpWebResponse)request.GetResponse();
             var streamReader = new StreamReader(response.GetResponseStream());
             string responseStr = streamReader.ReadToEnd();
 
@@ -820,7 +820,7 @@ namespace TalnoZo.ApiProxy2
             request.Timeout = requestTimeout;
             request.ContentType = "text/json";
 
-            var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
+            using var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
             return JsonConvert.DeserializeObject<List<HpCalibration>>(streamReader.ReadToEnd());
         }
 
@@ -876,7 +876,7 @@ namespace TalnoZo.ApiProxy2
             request.Method = "GET";
             request.Timeout = requestTimeout;
             request.ContentType = "text/json";
-            var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
+            using var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
             Device device = JsonConvert.DeserializeObject<Device>(streamReader.ReadToEnd());
 
             // A null device skips the assignment with no error, and the method returns as if it
@@ -909,7 +909,7 @@ namespace TalnoZo.ApiProxy2
                 request1.Timeout = requestTimeout;
                 request1.ContentType = "text/json";
                 string json = JsonConvert.SerializeObject(device);
-                byte[] byteArray = Encoding.ASCII.GetBytes(json);
+                byte[] byteArray = Encoding.UTF8.GetBytes(json);
                 request1.ContentLength = byteArray.Length;
 
                 var dataStream = request1.GetRequestStream();
@@ -917,7 +917,8 @@ namespace TalnoZo.ApiProxy2
                 dataStream.Close();
                 // The PUT counts as a success only with 204 No Content. Any other 2xx status, even
                 // 200, is treated as a failure.
-                if ((request1.GetResponse() as HttpWebResponse).StatusCode != HttpStatusCode.NoContent)
+                using var response1 = (HttpWebResponse)request1.GetResponse();
+                if (response1.StatusCode != HttpStatusCode.NoContent)
                 {
                     throw new Exception("Failed to assign hydrophone");
                 }
@@ -939,7 +940,7 @@ namespace TalnoZo.ApiProxy2
             request.Method = "GET";
             request.Timeout = requestTimeout;
             request.ContentType = "text/json";
-            var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
+            using var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
             List<Device> devices = JsonConvert.DeserializeObject<List<Device>>(streamReader.ReadToEnd());
             if (devices != null)
             {
@@ -953,9 +954,8 @@ namespace TalnoZo.ApiProxy2
                 {
                     return "Multiple devices found";
                 }
-                // Model is the navigation object, so its ToString output goes into the text unless
-                // the server fills it in. A null HpSerial prints as empty.
-                return "serial:" + devices[0].SerialNo + ", Born:" + devices[0].DateCreated + ", Model:" + devices[0].Model 
+                // The model is given by its id. A null HpSerial prints as empty.
+                return "serial:" + devices[0].SerialNo + ", Born:" + devices[0].DateCreated + ", Model:" + devices[0].ModelId 
                         + ", HpId:" + devices[0].HpSerial + ", HardwareId:" + devices[0].HardwareSerial;
             }
 
@@ -977,7 +977,7 @@ namespace TalnoZo.ApiProxy2
             request.Method = "GET";
             request.Timeout = requestTimeout;
             request.ContentType = "text/json";
-            var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
+            using var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
             List<Device> devices = JsonConvert.DeserializeObject<List<Device>>(streamReader.ReadToEnd());
             if (devices != null)
             {
@@ -1014,7 +1014,7 @@ namespace TalnoZo.ApiProxy2
             request.Method = "GET";
             request.Timeout = requestTimeout;
             request.ContentType = "text/json";
-            var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
+            using var streamReader = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
             List<Device> devices = JsonConvert.DeserializeObject<List<Device>>(streamReader.ReadToEnd());
 
             if ( devices == null )
@@ -1040,7 +1040,7 @@ namespace TalnoZo.ApiProxy2
             request1.Timeout = requestTimeout;
             request1.ContentType = "text/json";
 
-            var streamReader1 = new StreamReader(((HttpWebResponse)request1.GetResponse()).GetResponseStream());
+            using var streamReader1 = new StreamReader(((HttpWebResponse)request1.GetResponse()).GetResponseStream());
             List<HpCalibration> hpcalibrations = JsonConvert.DeserializeObject<List<HpCalibration>>(streamReader1.ReadToEnd());
 
             // The messages here say "device" but refer to the calibration list of the assigned
