@@ -63,6 +63,17 @@ namespace Tests
             short[] samples = new short[(wav.Length - 44) / 2];
             Buffer.BlockCopy(wav, 44, samples, 0, samples.Length * 2);
             Assert.Equal(f.pcm, samples);
+            // Read back: frames count from the first data byte, and a read past the end gives what is left.
+            using (WavFileReader reader = new WavFileReader(Path.Combine(dir, "4321.wav")))
+            {
+                reader.SeekSamples(1, SeekOrigin.Begin);
+                short[] first = f.pcm.Where((v, i) => i % nchan == 0).ToArray();
+                Assert.Equal(first.Skip(1), reader.ReadInt16((uint)first.Length));
+            }
+            // A file that is no WAV is refused and not left open.
+            string log = Path.Combine(dir, "4321.log");
+            Assert.Throws<WavFileBadFormatException>(() => new WavFileReader(log));
+            File.AppendAllText(log, "");
             Assert.Equal(RecorderFile.CsvHeader + Environment.NewLine + f.csv,
                 File.ReadAllText(Path.Combine(dir, "4321." + RecorderFile.CsvSuffix + ".csv")));
             Assert.Contains("FTYPE=\"x3v2\"", File.ReadAllText(Path.Combine(dir, "4321.log")));

@@ -150,6 +150,12 @@ namespace Tests
             // Hamming-windowed, power-normalised spectrum: a sine of amplitude A peaks at 20 log10(A) - 4.4 dB.
             Assert.InRange(low[1], 20 * Math.Log10(0.05) - 5, 20 * Math.Log10(0.05) - 3.5);
             Assert.InRange(high[1] - low[1], 11.8, 12.2);
+
+            // Noise reads the same through either window: each is normalised by its own power.
+            Random rnd = new Random(1);
+            float[] noise = Enumerable.Range(0, 4096 * 20).Select(i => (float)(rnd.NextDouble() - 0.5)).ToArray();
+            Func<bool, double> level = blackman => sigProc.fft(4096, noise, blackman).Skip(1).Take(2047).Average();
+            Assert.InRange(level(true) - level(false), -0.2, 0.2);
         }
 
         class Probe : ProdTest

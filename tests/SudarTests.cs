@@ -102,8 +102,13 @@ namespace Tests
         {
             byte[] a, b;
             Sudar sudar = CardWithRecordings(out a, out b);
-            List(sudar)[1].Delete(sudar);
+            // B on a card of two pages a block: its 200 pages hold 100 blocks.
+            SudarFile b2 = List(sudar)[1];
+            b2.pagesPerBlock = 2;
+            b2.blocksPerFile = 50;
+            b2.Delete(sudar);
             Assert.Equal(new uint[] { 100, 500 }, List(sudar).Select(f => f.startPage));
+            Assert.Equal(new ushort[] { 1, 1 }, List(sudar).Select(f => f.fileBoundaries));
             SudarFile.FormatFS(sudar, (s, p) => false);
             Assert.Empty(List(sudar));
             Assert.Equal(0, sudar.PercentFileSystemUsed);
@@ -156,8 +161,24 @@ namespace Tests
             cfg.UpdateCrc(EndianMode.BIG_16BIT);
             var back = (SudarConfig)big.Deserialize(typeof(SudarConfig), new MemoryStream(cfg.Serialise(EndianMode.BIG_16BIT)));
             Assert.True(back.startTime == 0xA1B2C3D4 && back.channelEnable == 3 && back.CheckCrc(EndianMode.BIG_16BIT));
-            // An array takes its count from the whole stream.
+            // An array takes its count from the rest of the stream.
             Assert.Equal(new short[] { 1, -2, 3 }, (short[])big.Deserialize(typeof(short[]), new MemoryStream(new byte[] { 1, 0, 0xFE, 0xFF, 3, 0 })));
+            // Static fields are left out; a bool is one byte; an array field after others reads its own type.
+            byte[] bytes = big.Serialize(new Packet { on = true, flags = 5, words = new uint[] { 0x11223344, 7 } });
+            Assert.Equal(new byte[] { 1, 5, 0x22, 0x11, 0x44, 0x33, 0, 0, 7, 0 }, bytes);
+            Packet back2 = (Packet)big.Deserialize(typeof(Packet), new MemoryStream(bytes));
+            Assert.True(back2.on && back2.flags == 5);
+            Assert.Equal(new uint[] { 0x11223344, 7 }, back2.words);
+            // A string field writes nothing rather than recursing.
+            Assert.Equal(26, big.Serialize(new SudarFile("File 0")).Length);
+        }
+
+        public class Packet
+        {
+            public static ushort Made = 9;
+            public bool on;
+            public byte flags;
+            public uint[] words;
         }
 
         [Fact]

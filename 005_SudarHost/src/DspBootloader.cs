@@ -77,7 +77,10 @@ namespace SudarHost
           }
         }
       }
-      catch { }
+      catch (Exception ex)
+      {
+        MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+      }
     }
 
     /// <summary>
@@ -123,30 +126,35 @@ namespace SudarHost
       writer = device.OpenEndpointWriter(WriteEndpointID.Ep01);
 
       FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-      for (int count = 0; count < dataPackets; count++)
+      try
       {
-        fs.Read(bootloadData, 0, 64);
-        Swap(bootloadData);
-        // If a packet fails, the method returns without closing the file or releasing the
-        // interface.
-        if (writer.Write(bootloadData, usbTimeout, out xferLength) != ErrorCode.None)
+        for (int count = 0; count < dataPackets; count++)
         {
-          return;
+          fs.Read(bootloadData, 0, 64);
+          Swap(bootloadData);
+          // If a packet fails, the rest of the file is not sent.
+          if (writer.Write(bootloadData, usbTimeout, out xferLength) != ErrorCode.None)
+          {
+            return;
+          }
+          length -= 64;
         }
-        length -= 64;
+        if (length > 0)
+        {
+          bootloadData = new byte[length];
+          fs.Read(bootloadData, 0, (int)length);
+          Swap(bootloadData);
+          writer.Write(bootloadData, usbTimeout, out xferLength);
+        }
       }
-      if (length > 0)
+      finally
       {
-        bootloadData = new byte[length];
-        fs.Read(bootloadData, 0, (int)length);
-        Swap(bootloadData);
-        writer.Write(bootloadData, usbTimeout, out xferLength);
-      }
-
-      fs.Close();
-      if (!object.ReferenceEquals(wholeUsbDevice, null))
-      {
-        wholeUsbDevice.ReleaseInterface(0);
+        fs.Close();
+        if (!object.ReferenceEquals(wholeUsbDevice, null))
+        {
+          wholeUsbDevice.ReleaseInterface(0);
+        }
+        device.Close();
       }
     }
   }

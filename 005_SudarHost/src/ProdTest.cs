@@ -113,7 +113,7 @@ namespace SudarHost
                 freqBandTop += 2000;
                 int idx = (int)(freqBandTop / stepfreq);
                 freqLevLast = fftbuf[idx];
-            } while ((freqLev0 - freqLevLast) < 3);
+            } while ((freqLev0 - freqLevLast) < 3 && freqBandTop + 2000 < sudar.AudioSampleRate / 2);
             return new TestSubResult(testName, low, high, freqBandTop);
         }
     }
@@ -627,10 +627,10 @@ namespace SudarHost
 
             for (int ii = 0; ii < inBuf.Length; ii++)
             {
-                if (Math.Pow(inBuf[ii], 2) > sum) sum = inBuf[ii];
+                if (Math.Pow(inBuf[ii], 2) > sum) sum = Math.Pow(inBuf[ii], 2);
                 sum = Math.Max(Math.Pow(inBuf[ii], 2), sum);
             }
-            return 20 * Math.Log10(sum);
+            return 10 * Math.Log10(sum);
         }
         public override TestSubResult DoTest(Sudar sudar, string testName, double low, double high, string param1)
         {

@@ -17,8 +17,8 @@ namespace SudarHost
 			int clockStart = System.Environment.TickCount;
 			int runtimemSec = System.Convert.ToInt32(param1);
 
-			// run for 20 sec
-			while (System.Environment.TickCount - clockStart < 20000)
+			// run for param1 ms
+			while (System.Environment.TickCount - clockStart < runtimemSec)
 			{
 				sudar.PollAdcValues();
 

@@ -79,8 +79,8 @@ namespace SudarHost
       else if (!T.IsValueType)
       {
         // Field order comes from GetFields, so the byte layout depends on that order matching on
-        // both sides.
-        var FieldInfos = T.GetFields();
+        // both sides. Only instance fields are written: static fields belong to no object.
+        var FieldInfos = T.GetFields(BindingFlags.Public | BindingFlags.Instance);
         foreach (var FieldInfo in FieldInfos)
         {
           if (FieldInfo.IsNotSerialized == false)
@@ -138,13 +138,14 @@ namespace SudarHost
       object valueType;
       if (T.IsArray)
       {
-        // Any array is read as Int16 values, and the count comes from the length of the whole
-        // stream. For example, a 10-byte stream gives 5 elements.
-        var count = buf.Length / 2;
-        var valueTypeArray = new Int16[count];
+        // An array is read as values of its element type, and the count comes from what is left
+        // of the stream. For example, 10 bytes left give 5 Int16 elements.
+        var elementType = T.GetElementType();
+        var count = (buf.Length - buf.Position) / Serialize(Activator.CreateInstance(elementType)).Length;
+        var valueTypeArray = Array.CreateInstance(elementType, count);
         for (var i = 0; i < valueTypeArray.Length; i++)
         {
-          valueTypeArray[i] = BitConverter.ToInt16(streamToArray(buf, 2), 0);
+          valueTypeArray.SetValue(Deserialize(elementType, buf), i);
         }
         return valueTypeArray;
       }
@@ -156,7 +157,7 @@ namespace SudarHost
         if (!T.IsValueType)
         {
           var refType = valueType;
-          var FieldInfos = refType.GetType().GetFields();
+          var FieldInfos = refType.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance);
           foreach (var FieldInfo in FieldInfos)
           {
             FieldInfo.SetValue(valueType, Deserialize(FieldInfo.FieldType, buf));
@@ -164,7 +165,8 @@ namespace SudarHost
           return valueType;
         }
 
-        else if (T == typeof(byte)) { valueType = (byte)buf.ReadByte(); }
+        else if (T == typeof(byte)) { valueType = streamToArray(buf, 1)[0]; }
+        else if (T == typeof(bool)) { valueType = Convert.ToBoolean(streamToArray(buf, 1)[0]); }
         else if (T == typeof(Int16)) { valueType = BitConverter.ToInt16(streamToArray(buf, 2), 0); }
         else if (T == typeof(UInt16)) { valueType = BitConverter.ToUInt16(streamToArray(buf, 2), 0); }
         else if (T == typeof(Int32)) { valueType = BitConverter.ToInt32(correctEndian(streamToArray(buf, 4)), 0); }

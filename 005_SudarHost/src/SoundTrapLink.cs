@@ -133,15 +133,17 @@ namespace SudarHost
         {
             UsbDeviceFinder usbFinder = new UsbDeviceFinder(new Guid("932E062D-F726-4D7F-ABC4-ADE7807B1650")); 
             List<UsbRegistry> devList = new List<UsbRegistry>();
+            UsbDeviceFinder guidFinder = usbFinder;
             foreach (UsbRegistry reg in UsbDevice.AllDevices.FindAll(usbFinder))
             {
                 devList.Add(reg);
             }
-            // Devices matching both the interface GUID and the vid/pid are added twice.
+            // Devices matching both the interface GUID and the vid/pid are listed once.
             usbFinder = new UsbDeviceFinder(vid, pid);
             foreach (UsbRegistry reg in UsbDevice.AllDevices.FindAll(usbFinder))
             {
-                devList.Add(reg);
+                if (!guidFinder.Check(reg))
+                    devList.Add(reg);
             }
             return devList;
         }
@@ -281,8 +283,8 @@ namespace SudarHost
                     }
                     catch (Exception ex)
                     {
-                        System.Windows.Forms.MessageBox.Show("Error", ex.Message, System.Windows.Forms.MessageBoxButtons.OK);
-                        if (System.Windows.Forms.MessageBox.Show("Warning", "Printing failed ,do you want to retry?", System.Windows.Forms.MessageBoxButtons.YesNo) == System.Windows.Forms.DialogResult.No)
+                        System.Windows.Forms.MessageBox.Show(ex.Message, "Error", System.Windows.Forms.MessageBoxButtons.OK);
+                        if (System.Windows.Forms.MessageBox.Show("Printing failed ,do you want to retry?", "Warning", System.Windows.Forms.MessageBoxButtons.YesNo) == System.Windows.Forms.DialogResult.No)
                         {
                             throw new Exception("Failed to print hydrophone label");
                         }
@@ -324,8 +326,8 @@ namespace SudarHost
                     }
                     catch (Exception ex)
                     {
-                        System.Windows.Forms.MessageBox.Show("Error", ex.Message, System.Windows.Forms.MessageBoxButtons.OK);
-                        if (System.Windows.Forms.MessageBox.Show("Warning", "Printing failed ,do you want to retry?", System.Windows.Forms.MessageBoxButtons.YesNo) == System.Windows.Forms.DialogResult.No)
+                        System.Windows.Forms.MessageBox.Show(ex.Message, "Error", System.Windows.Forms.MessageBoxButtons.OK);
+                        if (System.Windows.Forms.MessageBox.Show("Printing failed ,do you want to retry?", "Warning", System.Windows.Forms.MessageBoxButtons.YesNo) == System.Windows.Forms.DialogResult.No)
                         {
                             throw new Exception("Failed to print cabled hydrophone label");
                         }
@@ -370,7 +372,15 @@ namespace SudarHost
 
         public WavFileReader(string fileName) : base(fileName, FileMode.Open) 
         {
-            ReadHeader();
+            try
+            {
+                ReadHeader();
+            }
+            catch
+            {
+                Close();
+                throw;
+            }
         }
         
         string ReadString(int count)
@@ -425,7 +435,7 @@ namespace SudarHost
             byte[] b = new byte[count];
             for(uint i = 0; i < count; i++)
             {
-                b[i]  = (byte)ReadByte();
+                b[i]  = checked((byte)ReadByte());
             }
             return b;
         }
@@ -434,9 +444,10 @@ namespace SudarHost
         {
 
             // Offsets are in sample frames of 16-bit values, so each frame is 2 * nchan bytes;
-            // with two channels an offset of 100 moves 400 bytes. Positions that land inside the
-            // header are clamped to the first data byte.
-            long pos = Seek(offset * 2 * fmt.nchan, origin);
+            // with two channels an offset of 100 moves 400 bytes. An offset from the beginning
+            // counts from the first data byte, and positions that land inside the header are
+            // clamped to it.
+            long pos = Seek(offset * 2 * fmt.nchan + (origin == SeekOrigin.Begin ? headerEndPos : 0), origin);
             if (pos < headerEndPos)
             {
                 pos = Seek(headerEndPos, SeekOrigin.Begin);
@@ -466,9 +477,8 @@ namespace SudarHost
                     {
                         throw new EndOfStreamException();
                     }
-                    // A short read makes ReadByte return -1, and the cast to byte in ReadArray is
-                    // unchecked by default, so whether this path is reached depends on the build's
-                    // overflow-checking setting. When it is reached at the first sample, end of
+                    // A short read makes ReadByte return -1, which the checked cast to byte in
+                    // ReadArray turns into an OverflowException. At the first sample, end of
                     // stream is signalled; otherwise the samples decoded so far are returned.
                     return data.SubArray(0, p);
                 }

@@ -162,7 +162,7 @@ namespace SudarHost
 			public static BlockHeader Deserialise(Stream buf)
 			{
 				Serializer se = new Serializer(EndianMode.BIG_16BIT);
-				BlockHeader b = se.Deserialize(typeof(BlockHeader), buf) as BlockHeader;
+				BlockHeader b = se.Deserialize(typeof(BlockHeaderV1), buf) as BlockHeader;
 				return b;
 			}
 		}
@@ -215,9 +215,9 @@ namespace SudarHost
 		
 		public void Delete(Sudar sudar)
 		{
-			// The format count is given in blocks, so pages per block must be set before calling
+			// The format count is given in pages, so pages per block must be set before calling
 			// this.
-			if (!sudar.SendCommand(Sudar.SudarCommands.FLASH_FORMAT, 2000, startPage, blocks / pagesPerBlock))
+			if (!sudar.SendCommand(Sudar.SudarCommands.FLASH_FORMAT, 2000, startPage, blocks * pagesPerBlock))
 				throw new SudarIOException("Failed To Delete File");
 		}
 		

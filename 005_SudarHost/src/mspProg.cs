@@ -71,9 +71,9 @@ namespace SudarHost
 
                 while ((str = sr.ReadLine()) != null)
                 {
-                    // Progress comes from reader position; a file under 100 bytes makes the
-                    // divisor zero.
-                    progressCallback("", (int)(sr.BaseStream.Position / (fileLen / 100)));
+                    // Progress comes from reader position, which runs ahead by what the reader has
+                    // buffered.
+                    progressCallback("", (int)(sr.BaseStream.Position * 100 / fileLen));
 
                     // An empty line or a line starting with 'q' ends the file.
                     if (str == "" || str[0] == 'q')

@@ -238,7 +238,7 @@ namespace SudarHost
             //normalise to power in window and number of windows
             float pwr = 0;
             for (int j = 0; j < windowLength; j++)
-                pwr += (float)Math.Pow(hammingWindow(j, windowLength), 2);
+                pwr += (float)Math.Pow(blackman ? blackmanWindow(j, windowLength) : hammingWindow(j, windowLength), 2);
             pwr = (float)(pwr / (windowLength));
             pwr = 1 / pwr;
             // The scale divides by the window's mean squared weight and by the number of windows

@@ -161,7 +161,7 @@ namespace LibUsbDotNet.Main
             this.pid = pid;
         }
 
-        internal bool Check(UsbRegistry reg)
+        public bool Check(UsbRegistry reg)
         {
             return reg.Vid == vid && reg.Pid == pid;
         }
