@@ -324,7 +324,7 @@ namespace BubbleApiLib
             if (calibrationParameters.Count() < 1) throw new Exception("Calibration not found");
             
             // Among equal "Created Date" values, the calibration returned last by the search wins.
-            JToken latestCalibration = calibrationParameters.OrderBy(_ => _["Created Date"]).Last();
+            JToken latestCalibration = calibrationParameters.OrderBy(cal => cal["Created Date"]).Last();
 
             // double.Parse uses the current culture, so the decimal separator in the stored text
             // must match it.

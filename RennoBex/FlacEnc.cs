@@ -212,7 +212,7 @@ namespace RennoBex
 
 
 
-        private IntPtr e;
+        private IntPtr encoder;
 
         /// <summary>
         /// Set by Open and used in WriteAudio to turn the total value count into a per-channel
@@ -235,17 +235,17 @@ namespace RennoBex
 
             fixed (int* pAudioData = new int[samples])
             {
-                for(UInt32 I=0;I< samples;I++)
+                for(UInt32 i=0;i< samples;i++)
                 {
-                    *(pAudioData + I) = (Int16)((audioData16[(2 * I) + 1] << 8) | audioData16[(2 * I)]);
+                    *(pAudioData + i) = (Int16)((audioData16[(2 * i) + 1] << 8) | audioData16[(2 * i)]);
                 }
                 // libFLAC counts samples per channel, so the interleaved total is divided by
                 // channelCount. For example, 4800 bytes of stereo is 2400 values, which is 1200
                 // per channel. If the length is not a multiple of 2 * channelCount, the leftover
                 // bytes are dropped.
-                if (FLAC__stream_encoder_process_interleaved(e, pAudioData, samples / channelCount) != 1)
+                if (FLAC__stream_encoder_process_interleaved(encoder, pAudioData, samples / channelCount) != 1)
                 {
-                    var state = FLAC__stream_encoder_get_state(e);
+                    var state = FLAC__stream_encoder_get_state(encoder);
                     throw new Exception($"Failed to write audio to flac file - {state.ToString()}");
                 }
             }
@@ -259,14 +259,14 @@ namespace RennoBex
             // are freed whether or not it succeeds.
             try
             {
-                if (FLAC__stream_encoder_finish(e) != 1)
+                if (FLAC__stream_encoder_finish(encoder) != 1)
                 {
                     throw new Exception("Failed to close flac file");
                 }
             }
             finally
             {
-                FLAC__stream_encoder_delete(e);
+                FLAC__stream_encoder_delete(encoder);
                 // The metadata objects are freed only after finish, because the encoder reads them up
                 // to that point.
                 FLAC__metadata_object_delete(tagObject);
@@ -285,11 +285,11 @@ namespace RennoBex
 
             this.channelCount = nchan;
 
-            e = FLAC__stream_encoder_new()  ;
+            encoder = FLAC__stream_encoder_new()  ;
 
-            if (FLAC__stream_encoder_set_sample_rate(e, fs) != 1 ||
-                  FLAC__stream_encoder_set_channels(e, nchan) != 1 ||
-                  FLAC__stream_encoder_set_bits_per_sample(e, 16) != 1)
+            if (FLAC__stream_encoder_set_sample_rate(encoder, fs) != 1 ||
+                  FLAC__stream_encoder_set_channels(encoder, nchan) != 1 ||
+                  FLAC__stream_encoder_set_bits_per_sample(encoder, 16) != 1)
             {
                 throw new Exception("Failed to set flac paramaeters");
             }
@@ -312,14 +312,14 @@ namespace RennoBex
             blocks[numBlocks++] = tagObject;
             blocks[numBlocks++] = padding;
 
-            if (FLAC__stream_encoder_set_metadata(e, blocks, numBlocks) != 1)
+            if (FLAC__stream_encoder_set_metadata(encoder, blocks, numBlocks) != 1)
             {
                 throw new Exception("Failed to write tags to flac file");
             }
 
             // Unlike the setters, init_file returns an init-status code where 0 means OK, not a
             // boolean 1. Parameters and metadata have to be set before this call.
-            if (FLAC__stream_encoder_init_file(e, filePath, IntPtr.Zero, IntPtr.Zero) != 0)
+            if (FLAC__stream_encoder_init_file(encoder, filePath, IntPtr.Zero, IntPtr.Zero) != 0)
             {
                 throw new Exception("Failed initialise flac file");
             }

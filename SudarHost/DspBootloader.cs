@@ -21,20 +21,20 @@ namespace SudarHost
 
     private string bootloadDevFilePath = @"C:\Users\devuser\Documents\SoundTrap Source\ST\SoundTrap Offloader\Debug\SoundTrapOffloader.bin";
 
-    private IDeviceNotifier dn;
+    private IDeviceNotifier deviceNotifier;
     public void Init()
     {
-      dn = DeviceNotifier.OpenDeviceNotifier();
-      dn.OnDeviceNotify += new EventHandler<DeviceNotifyEventArgs>(onDeviceNotify);
-      dn.Enabled = true;
+      deviceNotifier = DeviceNotifier.OpenDeviceNotifier();
+      deviceNotifier.OnDeviceNotify += new EventHandler<DeviceNotifyEventArgs>(onDeviceNotify);
+      deviceNotifier.Enabled = true;
       BootLoadAllDevices();
     }
 
     public void BootLoadAllDevices()
     {
       string fileName;
-      UsbDeviceFinder MyUsbFinder = new UsbDeviceFinder(0x0451, 0x9010);
-      UsbRegDeviceList MyDevices = UsbDevice.AllLibUsbDevices.FindAll(MyUsbFinder);
+      UsbDeviceFinder usbFinder = new UsbDeviceFinder(0x0451, 0x9010);
+      UsbRegDeviceList devices = UsbDevice.AllLibUsbDevices.FindAll(usbFinder);
 
       // The development build path is used only while a debugger is attached and that file exists.
       // Otherwise the file next to the executable is used.
@@ -54,7 +54,7 @@ namespace SudarHost
         return;
       }
 
-      foreach (UsbRegistry dev in MyDevices)
+      foreach (UsbRegistry dev in devices)
       {
         BootLoad(dev, fileName);
       }

@@ -297,7 +297,7 @@ namespace SudarHost
 			int count = Count();
 			if (count == 0)
 				return;
-			Util.CreatNewHpLabels(count);
+			Util.CreateNewHpLabels(count);
 			SetStatus(string.Format("{0} hydrophone label(s) printed", count));
 		}
 

@@ -419,7 +419,7 @@ namespace SudarHost
                 // skips the update.
                 if (sudar.FirmwareVersion.Contains(param1) == false)
                 {
-                    sudar.UpdateSerialFlashFirmware(Util.GetDefaulFirmwarePath(), UpdateProgress);
+                    sudar.UpdateSerialFlashFirmware(Util.GetDefaultFirmwarePath(), UpdateProgress);
                 }
                 return new TestSubResult(testName, low, high, 1.0);
             }
@@ -438,7 +438,7 @@ namespace SudarHost
                 // Unlike the firmware check above, the MSP version must equal param1 exactly.
                 if (sudar.MspSwVer.ToString() != param1)
                 {
-                    sudar.UpdateMspFirmware(Util.GetDefaulMspFirmwarePath(sudar), UpdateProgress);
+                    sudar.UpdateMspFirmware(Util.GetDefaultMspFirmwarePath(sudar), UpdateProgress);
 
                     System.Threading.Thread.Sleep(150);
                     // After the update, the version, registers and sensors are re-read so later

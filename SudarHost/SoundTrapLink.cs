@@ -17,7 +17,7 @@ namespace SudarHost
         /// <summary>
         /// The epoch is unspecified kind, so DateTime results carry no UTC marker.
         /// </summary>
-        DateTime epoc = new DateTime(1970, 1, 1);
+        DateTime epoch = new DateTime(1970, 1, 1);
         public UnixDateTime(uint unixTicks)
         {
             this.unixTicks = unixTicks;
@@ -34,7 +34,7 @@ namespace SudarHost
         {
             get 
             {
-                return epoc.Add(TimeSpan.FromSeconds(this.unixTicks));
+                return epoch.Add(TimeSpan.FromSeconds(this.unixTicks));
             }
         }
 
@@ -241,13 +241,13 @@ namespace SudarHost
             return BubbleApiLib.bubbleApi.Instance.CreateNewDevice(modelName, "");
         }
 
-        public static string GetDefaulFirmwarePath()
+        public static string GetDefaultFirmwarePath()
         {
             string myAssemblyPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             return myAssemblyPath + Path.DirectorySeparatorChar + "SoundtrapMainApp.bin";
         }
 
-        public static string GetDefaulMspFirmwarePath(Sudar sudar)
+        public static string GetDefaultMspFirmwarePath(Sudar sudar)
         {
             string myAssemblyPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             // Models ordered before HXA010 take the older MSP image.
@@ -263,7 +263,7 @@ namespace SudarHost
             }
         }
 
-        public static void CreatNewHpLabels(int count)
+        public static void CreateNewHpLabels(int count)
         {
             
             // Each label consumes a new serial from the online service before printing, so a print
@@ -348,7 +348,7 @@ namespace SudarHost
 
     public class WavFmtBlock
     {
-        public uint subChunckId;
+        public uint fmtSize;
         public ushort tag;
         public ushort nchan;
         public uint samp_per_sec;
@@ -421,11 +421,11 @@ namespace SudarHost
             {
                 throw new WavFileBadFormatException();
             }
-            uint ss = (uint)ser.Deserialize(typeof(uint), this);
+            uint dataSize = (uint)ser.Deserialize(typeof(uint), this);
             // Sample frames = data chunk size / (channels * bytes per sample); a 96000-byte chunk
             // of 16-bit stereo gives 96000 / 4 = 24000 frames. A zero channel count or nbits below
             // 8 makes the divisor zero and this throws.
-            samples = ss / (uint)(fmt.nchan * (fmt.nbits / 8));
+            samples = dataSize / (uint)(fmt.nchan * (fmt.nbits / 8));
             bytesRead = 0;
             headerEndPos = Position;
         }
@@ -519,7 +519,7 @@ namespace SudarHost
     {
         public class WavFmtBlock
         {
-            public uint subChunckId;
+            public uint fmtSize;
             public ushort tag;
             public ushort nchan;
             public uint samp_per_sec;
@@ -572,8 +572,8 @@ namespace SudarHost
             sw.Flush();
             // RIFF size = data bytes + 36 for the rest of the header; 1000 16-bit values give 2000
             // + 36 = 2036.
-            uint ss = samples * 2 + 36;
-            buffer = s.Serialize(ss);
+            uint riffSize = samples * 2 + 36;
+            buffer = s.Serialize(riffSize);
             Write(buffer, 0, buffer.Length);
             sw.Write("WAVE");
             sw.Write("fmt ");
@@ -581,7 +581,7 @@ namespace SudarHost
             WavFmtBlock fmt = new WavFmtBlock();
             fmt.nchan = channels;
             fmt.samp_per_sec = sampleRate;
-            fmt.subChunckId = 16;
+            fmt.fmtSize = 16;
             fmt.tag = 1;
             fmt.avg_bytes_per_sec = (sampleRate * channels * 2);
             fmt.block_align = (ushort)(2 * channels);

@@ -11,14 +11,14 @@ namespace SudarHost
     /// </summary>
     public abstract class SudarDataHandler
     {
-        public Dictionary<string, string> Paramaters;
+        public Dictionary<string, string> Parameters;
         public SudarDataHandler Parent;
         public SudarDataHandler Child;
 
         abstract public void ProcessChunk(SudarFile.ChunkHeader ch, byte[] buf);
 
         abstract public void Close();
-        abstract public void Init(Dictionary<string, string> Paramaters, LogFileStream log);
+        abstract public void Init(Dictionary<string, string> Parameters, LogFileStream log);
 
         public SudarDataHandler(string sourceFileName, SudarDataHandler parent, SudarDataHandler child)
         {
@@ -27,12 +27,12 @@ namespace SudarHost
         }
         /// <summary>
         /// Returns the first matching key here, otherwise asks the parent; an empty string means no
-        /// handler in the chain defines it. Paramaters must be set before calling, or the loop
+        /// handler in the chain defines it. Parameters must be set before calling, or the loop
         /// throws.
         /// </summary>
         public string FindParameterValue(string name)
         {
-            foreach (KeyValuePair<string, string> kvp in Paramaters)
+            foreach (KeyValuePair<string, string> kvp in Parameters)
             {
                 if (kvp.Key == name)
                 {

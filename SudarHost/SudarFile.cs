@@ -75,7 +75,7 @@ namespace SudarHost
 		#region AUDIO CHUNK HEADER
 		public class ChunkHeader
 		{
-			public ushort majicNo;
+			public ushort magicNo;
 			public ushort ChunkId;
 			public ushort DataLength;
 			public ushort SampleCount;
@@ -84,7 +84,7 @@ namespace SudarHost
 			public ushort DataCrc;
 			public ushort HeaderCrc;
 			
-			public bool CheckId() {return majicNo == 0xA952;}
+			public bool CheckId() {return magicNo == 0xA952;}
 			public static ushort Length {get {return 20;}}
 			
 			public bool CheckCrc()
@@ -208,9 +208,9 @@ namespace SudarHost
 		
 		
 		
-		public SudarFile(string desciption)
+		public SudarFile(string description)
 		{
-			description = desciption;
+			this.description = description;
 		}
 		
 		public void Delete(Sudar sudar)
@@ -240,10 +240,10 @@ namespace SudarHost
 				int tryCount = 0;
 				// The last chunk is clipped to what is left less one page, e.g. 0x100000 pages
 				// starting at 0xF00000 of 0xFA0000 gives 0x9FFFF.
-				uint blocks = ((page + page_increment) > sudar.FsParams.noOfPages) ? (sudar.FsParams.noOfPages - page - 1) : (uint)page_increment;
+				uint pageCount = ((page + page_increment) > sudar.FsParams.noOfPages) ? (sudar.FsParams.noOfPages - page - 1) : (uint)page_increment;
 				do
 				{
-					if (sudar.SendCommand(Sudar.SudarCommands.FLASH_FORMAT, 2000, page, blocks))
+					if (sudar.SendCommand(Sudar.SudarCommands.FLASH_FORMAT, 2000, page, pageCount))
 						break;
 					// The post-increment lets seven failed attempts pass before giving up.
 					if (tryCount++ > 5)

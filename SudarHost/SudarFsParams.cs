@@ -26,7 +26,7 @@ namespace SudarHost
                 return noOfPages / PagesPerFile;
             }
         }
-        public uint BytesPerBloc
+        public uint BytesPerBlock
         {
             get
             {

@@ -10,13 +10,13 @@ namespace SudarHost
     /// </summary>
     public class mspProg
     {
-        Sudar s;
+        Sudar sudar;
 
         const ushort MSP_FLASH_INFO_ADDR = 0x1000;
 
-        public mspProg(Sudar s)
+        public mspProg(Sudar sudar)
         {
-            this.s = s;
+            this.sudar = sudar;
         }
 
         /// <summary>
@@ -83,16 +83,16 @@ namespace SudarHost
                         addr = Convert.ToUInt16(str.Substring(1), 16);
                     else
                     {
-                        ushort[] s1 = hexStringtoArray(str);
+                        ushort[] data = hexStringtoArray(str);
                         // Data at 0xFFFE is the reset vector; its two bytes, low byte first, give
                         // the start address.
                         if (addr == 0xFFFE)
-                            start_addr = (ushort)(s1[0] + (s1[1] << 8)); // copy start address for later
-                        if (!write((ushort)addr, s1))
+                            start_addr = (ushort)(data[0] + (data[1] << 8)); // copy start address for later
+                        if (!write((ushort)addr, data))
                             throw new Exception("MSP write failed");
                         // The next line goes right after this one unless an '@' line sets a new
                         // address.
-                        addr += (ushort)s1.Length;
+                        addr += (ushort)data.Length;
                     }
                 }
                 start(start_addr);
@@ -152,7 +152,7 @@ namespace SudarHost
 
             // Header of 8 byte values: command 0x18, two equal length bytes, then address, count
             // and flags.
-            ushort[] s2 = { 0x80, // no parameters
+            ushort[] frame = { 0x80, // no parameters
                            0x0018, 
                            0x0004, 
                            0x0004, 
@@ -161,44 +161,44 @@ namespace SudarHost
                            0x0000, 
                            0x0000 };  
 
-            return s.mspSend(s2);
+            return sudar.mspSend(frame);
         }
 
         private bool unlock()
         {
 
             // The 32 0xFF bytes are the unlock password sent with command 0x10.
-            ushort[] s2 = new ushort[8 + 32];
-            s2[0] = 0x80; // no parameters
-            s2[1] = 0x0010;
-            s2[2] = 0x0024;   //36 =16+16 (16=params
-            s2[3] = 0x0024;
-            s2[4] = 0x0000;   //8 bytes params
-            s2[5] = 0x0000;
-            s2[6] = 0x0000; // blk?
-            s2[7] = 0x0000; //flags
-            for (int i = 8; i < s2.Length; i++)
-                s2[i] = 0x00FF;  //32 bytes of 0xff
-            return s.mspSend(s2);
+            ushort[] frame = new ushort[8 + 32];
+            frame[0] = 0x80; // no parameters
+            frame[1] = 0x0010;
+            frame[2] = 0x0024;   //36 =16+16 (16=params
+            frame[3] = 0x0024;
+            frame[4] = 0x0000;   //8 bytes params
+            frame[5] = 0x0000;
+            frame[6] = 0x0000; // blk?
+            frame[7] = 0x0000; //flags
+            for (int i = 8; i < frame.Length; i++)
+                frame[i] = 0x00FF;  //32 bytes of 0xff
+            return sudar.mspSend(frame);
 
         }
 
-        private bool write(ushort addr, ushort [] d)
+        private bool write(ushort addr, ushort [] data)
         {
 
-            ushort[] s2 = new ushort[8+d.Length];
-            s2[0] = 0x80; // no paramettes
-            s2[1] = 0x0012; 
+            ushort[] frame = new ushort[8+data.Length];
+            frame[0] = 0x80; // no paramettes
+            frame[1] = 0x0012; 
             // Length is the data bytes plus 4 for the address, count and flags bytes, given twice.
-            s2[2] = s2[3] =(ushort)(d.Length +4 + 0); // 2nd length is still in actual data
-            s2[4] = (ushort)(addr & 0x00FF); // first 2 bytes comprise the start address
-            s2[5] = (ushort)( addr >> 8); 
-            s2[6] = (ushort)d.Length; // and the number of bytes
-            s2[7] = (ushort)0x00; // flags -all zer0
-            for (int i = 0; i < d.Length; i++)
-                s2[i + 8] = d[i];
+            frame[2] = frame[3] =(ushort)(data.Length +4 + 0); // 2nd length is still in actual data
+            frame[4] = (ushort)(addr & 0x00FF); // first 2 bytes comprise the start address
+            frame[5] = (ushort)( addr >> 8); 
+            frame[6] = (ushort)data.Length; // and the number of bytes
+            frame[7] = (ushort)0x00; // flags -all zer0
+            for (int i = 0; i < data.Length; i++)
+                frame[i + 8] = data[i];
 
-            return s.mspSend(s2);
+            return sudar.mspSend(frame);
 
         }
 
@@ -209,18 +209,18 @@ namespace SudarHost
         bool EnterProgmode()
         {
 
-            s.mspSetTestVal(0);
-            s.mspSetTestDir(1);
+            sudar.mspSetTestVal(0);
+            sudar.mspSetTestDir(1);
 
             MessageBox.Show("Press the reset button (for ST300 connect 9V), then click OK...", "", MessageBoxButtons.OK, MessageBoxIcon.Information);
             
-            s.mspSetTestVal(1);
+            sudar.mspSetTestVal(1);
 
 
             Thread.Sleep(10);
-            s.mspSetTestVal(0);
+            sudar.mspSetTestVal(0);
             Thread.Sleep(10);
-            s.mspSetTestVal(1);
+            sudar.mspSetTestVal(1);
             Thread.Sleep(10);
 
             MessageBox.Show("Release the reset button (disconnect 9V), then click OK...", "", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -228,8 +228,8 @@ namespace SudarHost
             Thread.Sleep(10);
 
 
-            s.mspSetTestVal(0);
-            s.mspSetTestDir(0);
+            sudar.mspSetTestVal(0);
+            sudar.mspSetTestDir(0);
 
             return true;
 
@@ -238,7 +238,7 @@ namespace SudarHost
         bool start(ushort addr)
         {
             // Command 0x1a starts execution at the address held in entries 4 and 5.
-            ushort[] s2 = {      0x80, // no parameters
+            ushort[] frame = {      0x80, // no parameters
                                  0x001a,
                                  0x0004,   //
                                  0x0004, 
@@ -248,10 +248,10 @@ namespace SudarHost
                                  0x0000,  //only bytes 5,6 of start address
                            }; 
         
-            s2[4]= (ushort)(addr & 0x00FF); // first 2 bytes comprise the start address
-            s2[5]= (ushort)( addr >> 8); 
+            frame[4]= (ushort)(addr & 0x00FF); // first 2 bytes comprise the start address
+            frame[5]= (ushort)( addr >> 8); 
 
-            return s.mspSend(s2);
+            return sudar.mspSend(frame);
 
         }
     }

@@ -93,7 +93,7 @@ namespace Tests
             ProdTestTests.LogIn();
             DateTime start = DateTime.Now.AddSeconds(-1);
 
-            List<string> hp = Jobs(() => Util.CreatNewHpLabels(2)).Select(j => Serial(j, "HP")).ToList();
+            List<string> hp = Jobs(() => Util.CreateNewHpLabels(2)).Select(j => Serial(j, "HP")).ToList();
             Assert.Equal(2, hp.Distinct().Count());
             foreach (string serial in hp)
                 Assert.InRange((DateTime)bubbleApi.Instance.SearchThing("Hydrophone", bubbleApi.SearchType.equals, "Serial", serial).Single()["Manufactured"], start, DateTime.Now);

@@ -24,14 +24,14 @@ namespace UnhandledExceptionHandler
 
         private UnhandledExceptionHandler()
         {
-            Application.ThreadException += new ThreadExceptionEventHandler(ExceptionHandler);
+            Application.ThreadException += new ThreadExceptionEventHandler(ThreadExceptionHandler);
             // Sends UI-thread exceptions to ThreadException instead of the default dialog; this
             // must be set before any form is created.
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
-            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(ExceptionHandler2);
+            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(DomainExceptionHandler);
         }
 
-        private void ExceptionHandler(object sender, ThreadExceptionEventArgs e)
+        private void ThreadExceptionHandler(object sender, ThreadExceptionEventArgs e)
         {
             ShowErrorMessage(e.Exception);
         }
@@ -39,7 +39,7 @@ namespace UnhandledExceptionHandler
         /// <summary>
         /// Non-UI thread exceptions come here; the runtime still ends the process afterwards.
         /// </summary>
-        private void ExceptionHandler2(object sender, UnhandledExceptionEventArgs e)
+        private void DomainExceptionHandler(object sender, UnhandledExceptionEventArgs e)
         {
             try
             {

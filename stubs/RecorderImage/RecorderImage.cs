@@ -226,7 +226,7 @@ namespace RecorderImage
         public static byte[] Chunk(ushort id, byte[] data, int samples, uint time)
         {
             SudarFile.ChunkHeader ch = new SudarFile.ChunkHeader();
-            ch.majicNo = 0xA952;
+            ch.magicNo = 0xA952;
             ch.ChunkId = id;
             ch.DataLength = (ushort)data.Length;
             ch.SampleCount = (ushort)samples;
