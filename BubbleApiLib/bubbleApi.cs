@@ -328,10 +328,7 @@ namespace BubbleApiLib
 
             // double.Parse uses the current culture, so the decimal separator in the stored text
             // must match it.
-            var highGain = double.Parse(latestCalibration["High Gain"].ToString());
-
-       
-            return highGain;
+            return double.Parse(latestCalibration["High Gain"].ToString());
         }
         public string PostHpCalibration(string hpSerialNo, double high, double low, double tone, double refLevel, string RefDevice, string RefSerial, int CalType = 0)
         {
@@ -368,12 +365,11 @@ namespace BubbleApiLib
             JToken resp = GetWorkflowObject("GetHydrophoneSerial");
             // The workflow's "Serial" field must parse as an int, or this throws before any
             // hydrophone is posted.
-            int currentSerial = int.Parse(resp["Serial"].ToString());
-            return currentSerial;
+            return int.Parse(resp["Serial"].ToString());
         }
         public string CreateHydrophone(string serial, string model)
         {
-            var newHp = new JObject(new JProperty("Serial", serial.ToString()),
+            var newHp = new JObject(new JProperty("Serial", serial),
                                        new JProperty("Model", model),
                                        new JProperty("Manufactured", DateTime.Now)
                                    );
@@ -381,7 +377,7 @@ namespace BubbleApiLib
 
             // This returns the caller's serial, not the id of the posted object. It does no
             // duplicate check.
-            return serial.ToString();
+            return serial;
         }
         public string CreateNewHydrophone(string model)
         {
@@ -399,8 +395,7 @@ namespace BubbleApiLib
         public int CreateNewDeviceSerial()
         {
             JToken resp = GetWorkflowObject("GetDeviceSerial");
-            int currentSerial = int.Parse(resp["Serial"].ToString());
-            return currentSerial;
+            return int.Parse(resp["Serial"].ToString());
         }
         public string CreateNewDevice(string model, string hardwareSerial)
         {

@@ -7,7 +7,7 @@ namespace RennoBex
     public class FlacEnc
     {
         internal const string DllName = "libFlac.dll";
-        internal const CallingConvention libFLACCallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl;
+        internal const CallingConvention libFLACCallingConvention = CallingConvention.Cdecl;
 
         internal enum FLAC__MetadataType
         {
@@ -246,7 +246,7 @@ namespace RennoBex
                 if (FLAC__stream_encoder_process_interleaved(encoder, pAudioData, samples / channelCount) != 1)
                 {
                     var state = FLAC__stream_encoder_get_state(encoder);
-                    throw new Exception($"Failed to write audio to flac file - {state.ToString()}");
+                    throw new Exception($"Failed to write audio to flac file - {state}");
                 }
             }
 
@@ -306,7 +306,7 @@ namespace RennoBex
             // Reserves 10 << 10 = 10240 bytes of padding. UpdateTags passes use_padding, so a
             // grown tag block can take space from this padding instead of rewriting the whole
             // file.
-            padding->length = (uint)(10<<10);
+            padding->length = 10<<10;
             // The tag block is listed before padding, so the padding follows it in the file and is
             // next to the block that UpdateTags rewrites.
             blocks[numBlocks++] = tagObject;

@@ -66,11 +66,10 @@ namespace SudarHost
       {
         if (e.Device != null)
         {
-          // 1105 and 36880 are the decimal forms of 0x0451 and 0x9010. A matching arrival
-          // reflashes every device that is found, not only the new one.
-          if ((e.Device.IdVendor == 1105) && (e.EventType == EventType.DeviceArrival))
+          // A matching arrival reflashes every device that is found, not only the new one.
+          if ((e.Device.IdVendor == 0x0451) && (e.EventType == EventType.DeviceArrival))
           {
-            if (e.Device.IdProduct == 36880)
+            if (e.Device.IdProduct == 0x9010)
             {
               BootLoadAllDevices();
             }
@@ -113,7 +112,7 @@ namespace SudarHost
 
       usbreg.Open(out device);
       var wholeUsbDevice = device as IUsbDevice;
-      if (!object.ReferenceEquals(wholeUsbDevice, null))
+      if (wholeUsbDevice != null)
       {
         // This is a "whole" USB device. Before it can be used, 
         // the desired configuration and interface must be selected.
@@ -150,7 +149,7 @@ namespace SudarHost
       finally
       {
         fs.Close();
-        if (!object.ReferenceEquals(wholeUsbDevice, null))
+        if (wholeUsbDevice != null)
         {
           wholeUsbDevice.ReleaseInterface(0);
         }

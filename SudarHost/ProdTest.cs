@@ -314,7 +314,7 @@ namespace SudarHost
     {
         public override TestSubResult DoTest(Sudar sudar, string testName, double low, double high, string param1)
         {
-            byte[] buf = new byte[1024];
+            byte[] buf;
             // Idle draw is taken from the last status packet, before the reads. About 32 reads at
             // 100 ms apart follow, and then a fresh status is fetched.
             double IdleDraw = sudar.LastStatusPacket.powerDraw;
@@ -344,8 +344,6 @@ namespace SudarHost
     {
         public override TestSubResult DoTest(Sudar sudar, string testName, double low, double high, string param1)
         {
-            bool[] testBatt = new bool[12];
-            int startTick = Environment.TickCount;
             int nBatt = Convert.ToInt32(param1);
             int numBattTested = 0;
             writeMessage($"Waiting for batt no {numBattTested}");
@@ -623,14 +621,13 @@ namespace SudarHost
     {
         protected double CalcDbMax(float[] inBuf)
         {
-            double sum = 0;
+            double max = 0;
 
             for (int ii = 0; ii < inBuf.Length; ii++)
             {
-                if (Math.Pow(inBuf[ii], 2) > sum) sum = Math.Pow(inBuf[ii], 2);
-                sum = Math.Max(Math.Pow(inBuf[ii], 2), sum);
+                max = Math.Max(Math.Pow(inBuf[ii], 2), max);
             }
-            return 10 * Math.Log10(sum);
+            return 10 * Math.Log10(max);
         }
         public override TestSubResult DoTest(Sudar sudar, string testName, double low, double high, string param1)
         {

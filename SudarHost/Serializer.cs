@@ -80,12 +80,12 @@ namespace SudarHost
       {
         // Field order comes from GetFields, so the byte layout depends on that order matching on
         // both sides. Only instance fields are written: static fields belong to no object.
-        var FieldInfos = T.GetFields(BindingFlags.Public | BindingFlags.Instance);
-        foreach (var FieldInfo in FieldInfos)
+        var fieldInfos = T.GetFields(BindingFlags.Public | BindingFlags.Instance);
+        foreach (var fieldInfo in fieldInfos)
         {
-          if (FieldInfo.IsNotSerialized == false)
+          if (fieldInfo.IsNotSerialized == false)
           {
-            var data = Serialize(FieldInfo.GetValue(val));
+            var data = Serialize(fieldInfo.GetValue(val));
             ret.Write(data, 0, data.Length);
           }
         }
@@ -135,47 +135,46 @@ namespace SudarHost
 
     public object Deserialize(Type T, Stream buf)
     {
-      object valueType;
+      object value;
       if (T.IsArray)
       {
         // An array is read as values of its element type, and the count comes from what is left
         // of the stream. For example, 10 bytes left give 5 Int16 elements.
         var elementType = T.GetElementType();
         var count = (buf.Length - buf.Position) / Serialize(Activator.CreateInstance(elementType)).Length;
-        var valueTypeArray = Array.CreateInstance(elementType, count);
-        for (var i = 0; i < valueTypeArray.Length; i++)
+        var array = Array.CreateInstance(elementType, count);
+        for (var i = 0; i < array.Length; i++)
         {
-          valueTypeArray.SetValue(Deserialize(elementType, buf), i);
+          array.SetValue(Deserialize(elementType, buf), i);
         }
-        return valueTypeArray;
+        return array;
       }
       else
       {
         // The type needs a parameterless constructor. Fields are then filled from the stream in
         // the same order Serialize wrote them.
-        valueType = Activator.CreateInstance(T);
+        value = Activator.CreateInstance(T);
         if (!T.IsValueType)
         {
-          var refType = valueType;
-          var FieldInfos = refType.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance);
-          foreach (var FieldInfo in FieldInfos)
+          var fieldInfos = T.GetFields(BindingFlags.Public | BindingFlags.Instance);
+          foreach (var fieldInfo in fieldInfos)
           {
-            FieldInfo.SetValue(valueType, Deserialize(FieldInfo.FieldType, buf));
+            fieldInfo.SetValue(value, Deserialize(fieldInfo.FieldType, buf));
           }
-          return valueType;
+          return value;
         }
 
-        else if (T == typeof(byte)) { valueType = streamToArray(buf, 1)[0]; }
-        else if (T == typeof(bool)) { valueType = Convert.ToBoolean(streamToArray(buf, 1)[0]); }
-        else if (T == typeof(Int16)) { valueType = BitConverter.ToInt16(streamToArray(buf, 2), 0); }
-        else if (T == typeof(UInt16)) { valueType = BitConverter.ToUInt16(streamToArray(buf, 2), 0); }
-        else if (T == typeof(Int32)) { valueType = BitConverter.ToInt32(correctEndian(streamToArray(buf, 4)), 0); }
-        else if (T == typeof(UInt32)) { valueType = BitConverter.ToUInt32(correctEndian(streamToArray(buf, 4)), 0); }
-        else if (T == typeof(UInt64)) { valueType = BitConverter.ToUInt64(correctEndian(streamToArray(buf, 8)), 0); }
-        else if (T == typeof(Int64)) { valueType = BitConverter.ToInt64(correctEndian(streamToArray(buf, 8)), 0); }
+        else if (T == typeof(byte)) { value = streamToArray(buf, 1)[0]; }
+        else if (T == typeof(bool)) { value = Convert.ToBoolean(streamToArray(buf, 1)[0]); }
+        else if (T == typeof(Int16)) { value = BitConverter.ToInt16(streamToArray(buf, 2), 0); }
+        else if (T == typeof(UInt16)) { value = BitConverter.ToUInt16(streamToArray(buf, 2), 0); }
+        else if (T == typeof(Int32)) { value = BitConverter.ToInt32(correctEndian(streamToArray(buf, 4)), 0); }
+        else if (T == typeof(UInt32)) { value = BitConverter.ToUInt32(correctEndian(streamToArray(buf, 4)), 0); }
+        else if (T == typeof(UInt64)) { value = BitConverter.ToUInt64(correctEndian(streamToArray(buf, 8)), 0); }
+        else if (T == typeof(Int64)) { value = BitConverter.ToInt64(correctEndian(streamToArray(buf, 8)), 0); }
         else throw new Exception("Invalid Type For Deserialization: " + T.Name);
 
-        return valueType;
+        return value;
       }
     }
   }

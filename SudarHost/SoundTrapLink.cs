@@ -27,7 +27,7 @@ namespace SudarHost
         {
             // Seconds before the epoch or past uint range do not fit the uint cast, so the value
             // is only meaningful for times from 1970 through early 2106.
-            this.unixTicks = (uint)(dateTime - new DateTime(1970,1,1)).TotalSeconds;
+            this.unixTicks = (uint)(dateTime - epoch).TotalSeconds;
         }
 
         public DateTime DateTime
@@ -397,8 +397,6 @@ namespace SudarHost
         {
             Serializer ser = new Serializer(EndianMode.LITTLE);
             Seek(0, SeekOrigin.Begin);
-            StreamReader sr = new StreamReader(this);
-
 
             if (ReadString(4) != "RIFF")
             {

@@ -50,7 +50,7 @@ namespace SudarHost
 				byte[] b = se.Serialize(this);
 				// Serialising twice is needed: the first pass gives the bytes the CRC is computed
 				// over, the second writes the stored CRC into the output.
-				Crc = global::Crc.crc.calc(b,(ushort)(b.Length - sizeof(ushort)));
+				Crc = global::Crc.crc.calc(b,b.Length - sizeof(ushort));
 				return se.Serialize(this);
 			}
 			
@@ -58,7 +58,7 @@ namespace SudarHost
 			{
 				Serializer se = new Serializer(EndianMode.BIG_16BIT);
 				byte[] b = se.Serialize(this);
-				return Crc == global::Crc.crc.calc(b,(ushort)(b.Length - sizeof(ushort)));
+				return Crc == global::Crc.crc.calc(b,b.Length - sizeof(ushort));
 			}
 			
 			public static SudarOffloadFileHeader Deserialise(Stream buf)
@@ -91,7 +91,7 @@ namespace SudarHost
 			{
 				Serializer se = new Serializer(EndianMode.BIG_16BIT);
 				byte[] b = se.Serialize(this);
-				return (HeaderCrc == Crc.crc.calc(b, (ushort)(b.Length - sizeof(ushort))));
+				return (HeaderCrc == Crc.crc.calc(b, b.Length - sizeof(ushort)));
 			}
 			
 			public static ChunkHeader Deserialise(Stream buf)
@@ -156,7 +156,7 @@ namespace SudarHost
 				byte[] b = se.Serialize(this);
 				// The CRC covers all bytes but the last four, leaving out both the Crc field and
 				// the trailing pack2.
-				return Crc == global::Crc.crc.calc(b,(ushort)(b.Length - sizeof(uint)));
+				return Crc == global::Crc.crc.calc(b,b.Length - sizeof(uint));
 			}
 			
 			public static BlockHeader Deserialise(Stream buf)
@@ -193,7 +193,7 @@ namespace SudarHost
 			{
 				Serializer se = new Serializer(EndianMode.BIG_16BIT);
 				byte[] b = se.Serialize(this);
-				return Crc == global::Crc.crc.calc(b,(ushort)(b.Length - sizeof(uint)));
+				return Crc == global::Crc.crc.calc(b,b.Length - sizeof(uint));
 			}
 			
 			public static BlockHeaderV2 Deserialise(Stream buf)
@@ -232,15 +232,13 @@ namespace SudarHost
 		public static void FormatFS(Sudar sudar, ProgressCallback progressCallback)
 		{
 			const uint page_increment = 0x400000 / 4;
-			DateTime lastTime = DateTime.Now;
-			double lastPercentComplete = 0;
 			
 			for (uint page = sudar.FsParams.PagesPerFile; page < sudar.FsParams.noOfPages; page+=page_increment)
 			{
 				int tryCount = 0;
 				// The last chunk is clipped to what is left less one page, e.g. 0x100000 pages
 				// starting at 0xF00000 of 0xFA0000 gives 0x9FFFF.
-				uint pageCount = ((page + page_increment) > sudar.FsParams.noOfPages) ? (sudar.FsParams.noOfPages - page - 1) : (uint)page_increment;
+				uint pageCount = ((page + page_increment) > sudar.FsParams.noOfPages) ? (sudar.FsParams.noOfPages - page - 1) : page_increment;
 				do
 				{
 					if (sudar.SendCommand(Sudar.SudarCommands.FLASH_FORMAT, 2000, page, pageCount))
@@ -254,13 +252,9 @@ namespace SudarHost
 				if (progressCallback != null)
 				{
 					double percentComplete = (double)(page) / (sudar.FsParams.noOfPages/100) ;
-					double timeDiff = (DateTime.Now - lastTime).TotalMinutes;
-					_ = (percentComplete - lastPercentComplete) / timeDiff;
 					// A true return from the callback stops formatting early.
 					if (progressCallback.Invoke("", (int)(percentComplete)))
 						break;
-					lastTime = DateTime.Now;
-					lastPercentComplete = percentComplete;
 				}
 			}
 		}
@@ -278,7 +272,6 @@ namespace SudarHost
 			uint i;
 			uint noOfFiles = 0;
 			List<SudarFile> files = new List<SudarFile>();
-			SudarFile.ProgressCallback pDisp = progressCallback;
 
 			sudar.SetFileReadPageIncrement(sudar.FsParams.PagesPerFile);
 			
@@ -289,9 +282,9 @@ namespace SudarHost
 			{
 				byte[] buf;
 				// Progress is page / (noOfPages / 100); if noOfPages is under 100 the divisor is
-				// zero and this throws. pDisp is invoked without a null check, so a null callback
+				// zero and this throws. The callback is invoked without a null check, so a null callback
 				// throws here.
-				pDisp.Invoke("", (int)(page/(sudar.FsParams.noOfPages/100)));
+				progressCallback.Invoke("", (int)(page/(sudar.FsParams.noOfPages/100)));
 				page = sudar.FsParams.PagesPerFile*i;
 				int retries = SudarFile.NoOfRetries;
 				do
@@ -498,6 +491,6 @@ namespace SudarHost
 			}
 			return new SudarProcessResult(SudarProcessResult.resultEnum.prSuccess, "");
 		}
+		#endregion
 	}
-	#endregion
 }

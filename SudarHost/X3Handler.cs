@@ -41,7 +41,7 @@ namespace SudarHost
         {
 
             uint NONVALUE = (uint)(1 << (nbits - 1));
-            uint MAXNONVALUE = (uint)(NONVALUE << 1);
+            uint MAXNONVALUE = NONVALUE << 1;
             return (short)(d >= NONVALUE ? (int)d - MAXNONVALUE : d);
         }
 
@@ -50,7 +50,7 @@ namespace SudarHost
         /// </summary>
         private void unpackr(BitStream2 b, short[] bufOut, int n, int code)
         {
-            long v = 0; ;
+            long v = 0;
             long nbit;
             int l = 0;
             int z, j;
@@ -59,7 +59,7 @@ namespace SudarHost
 
             for (int i = 0; i < n; i++)
             {
-                l = b.ReadIntLargerThan((long)t, out v);
+                l = b.ReadIntLargerThan(t, out v);
 
                 // Finds the first set bit of v from the top, which marks where the zero-run prefix
                 // ends.
@@ -209,8 +209,7 @@ namespace SudarHost
             {
                 // we are going to read this fixed number of bits, which is n+1  
 
-                int c = 0;
-                c = Math.Min(((int)block_length), rleft);
+                int c = Math.Min(block_length, rleft);
              
                 // ch.SampleCount is the current block length in number of samples per channel.
                 // SampleCount may be changed by a block 5 options write.  Therefore we must compare 

@@ -194,7 +194,7 @@ namespace SudarHost
             frame[4] = (ushort)(addr & 0x00FF); // first 2 bytes comprise the start address
             frame[5] = (ushort)( addr >> 8); 
             frame[6] = (ushort)data.Length; // and the number of bytes
-            frame[7] = (ushort)0x00; // flags -all zer0
+            frame[7] = 0x00; // flags -all zer0
             for (int i = 0; i < data.Length; i++)
                 frame[i + 8] = data[i];
 

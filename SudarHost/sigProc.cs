@@ -86,7 +86,7 @@ namespace SudarHost
 
             //Find the solutions for root of differential
             float under = q * q - 4.0f * p * r;
-            if (under < (double)0)
+            if (under < 0)
                 return (-1);
             float x1 = (-1 * q + (float)Math.Sqrt(under)) / (2 * p);
             float x2 = (-1 * q - (float)Math.Sqrt(under)) / (2 * p);
@@ -231,7 +231,7 @@ namespace SudarHost
                 for (int j = 0; j < windowLength; j++)
                     fft[j] += fftLocal[j];
 
-                i += (int)(windowLength / 2);
+                i += windowLength / 2;
                 count++;
             }
 
@@ -239,7 +239,7 @@ namespace SudarHost
             float pwr = 0;
             for (int j = 0; j < windowLength; j++)
                 pwr += (float)Math.Pow(blackman ? blackmanWindow(j, windowLength) : hammingWindow(j, windowLength), 2);
-            pwr = (float)(pwr / (windowLength));
+            pwr = pwr / windowLength;
             pwr = 1 / pwr;
             // The scale divides by the window's mean squared weight and by the number of windows
             // averaged.
@@ -278,7 +278,7 @@ namespace SudarHost
 
             // These are the coefficients of four cascaded one-pole sections with pole a. The DC
             // gain is (1-a)^4 / (1-a)^4 = 1.
-            float a = (float)0.8;
+            float a = 0.8f;
             float pow_a_1_4 = (float)Math.Pow(1.0-a, 4);
 
             float a0 = pow_a_1_4;
@@ -320,8 +320,8 @@ namespace SudarHost
              */
             for (int i = 0; i < dataSize; i++)
             {
-                double x = (double)i;
-                double y = (double)data[i];
+                double x = i;
+                double y = data[i];
                 sumX += x;
                 sumY += y;
                 sumXY += x * y;
@@ -332,11 +332,11 @@ namespace SudarHost
              * pg 665: "Fitting Data to a Straight Line" for the source
              * of these formulae.
              */
-            double delta = ((double)dataSize) * sumXSquare - sumX * sumX;
+            double delta = dataSize * sumXSquare - sumX * sumX;
             // This is the least-squares line. For {1,3,5}, slope = 2 and intercept = 1, so the
             // detrended output is all zeros.
-            double slope = ((((double)dataSize) * sumXY) - sumX * sumY) / delta;
-            double intercept = (sumY - slope * sumX) / ((double)dataSize);
+            double slope = ((dataSize * sumXY) - sumX * sumY) / delta;
+            double intercept = (sumY - slope * sumX) / dataSize;
 
             /* Now loop over the data array creating a copy but subtracting
              * the line to detrend it
@@ -344,7 +344,7 @@ namespace SudarHost
             float[] copy = new float[dataSize];
             for (int i = 0; i < dataSize; i++)
             {
-                double y = intercept + slope * ((double)i);
+                double y = intercept + slope * i;
                 copy[i] = (float)(data[i] - y);
             }
             return copy;

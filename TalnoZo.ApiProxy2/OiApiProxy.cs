@@ -992,8 +992,8 @@ namespace TalnoZo.ApiProxy2
 
                 // 0 is returned for "no hydrophone assigned", so a hydrophone whose serial is 0
                 // could not be told apart from none.
-                if( ((Device)devices[0]).HpSerial != null )
-                    return (int)((Device)devices[0]).HpSerial;
+                if( devices[0].HpSerial != null )
+                    return (int)devices[0].HpSerial;
                 else
                     return 0;
             }
