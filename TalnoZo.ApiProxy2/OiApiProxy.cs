@@ -270,8 +270,8 @@ namespace TalnoZo.ApiProxy2
 
             // get the response, returns data in JSON format
             using var response = (HttpWebResponse)request.GetResponse();
-            var reader1 = new StreamReader(response.GetResponseStream());
-            string j_response = reader1.ReadToEnd();
+            var responseReader = new StreamReader(response.GetResponseStream());
+            string j_response = responseReader.ReadToEnd();
 
             // Deserialize JSON response to a dictionary
             var dict = JsonConvert.DeserializeObject<Dictionary<string, string>>(j_response);
@@ -711,22 +711,22 @@ namespace TalnoZo.ApiProxy2
 
             // The PUT goes to the serial number the server returned rather than the caller's
             // string, so the URL always matches the record being written.
-            HttpWebRequest request1 = (HttpWebRequest)WebRequest.Create(url + HydrophoneUrl + "/" + hp.HpSerialNo );
-            request1.Proxy = null;
-            request1.Method = "PUT";
-            request1.Timeout = requestTimeout;
-            request1.ContentType = "text/json";
+            HttpWebRequest putRequest = (HttpWebRequest)WebRequest.Create(url + HydrophoneUrl + "/" + hp.HpSerialNo );
+            putRequest.Proxy = null;
+            putRequest.Method = "PUT";
+            putRequest.Timeout = requestTimeout;
+            putRequest.ContentType = "text/json";
             
             string json = JsonConvert.SerializeObject(hp);
             byte[] byteArray = Encoding.UTF8.GetBytes(json);
-            request1.ContentLength = byteArray.Length;
+            putRequest.ContentLength = byteArray.Length;
 
-            var dataStream = request1.GetRequestStream();
+            var dataStream = putRequest.GetRequestStream();
             dataStream.Write(byteArray, 0, byteArray.Length);
             dataStream.Close();
             // As with the device PUT, only 204 counts as success.
-            using var response1 = (HttpWebResponse)request1.GetResponse();
-            if( response1.StatusCode != HttpStatusCode.NoContent)
+            using var putResponse = (HttpWebResponse)putRequest.GetResponse();
+            if( putResponse.StatusCode != HttpStatusCode.NoContent)
             {
                 throw new Exception("Failed to assign hydrophone");
             }
@@ -903,22 +903,22 @@ namespace TalnoZo.ApiProxy2
                 device.HpSerial = hpSerialNo;
 
                 // put the new contents into oidb to assign the hp
-                HttpWebRequest request1 = (HttpWebRequest)WebRequest.Create(url + DeviceUrl + "/" + device.DeviceId );
-                request1.Proxy = null;
-                request1.Method = "PUT";
-                request1.Timeout = requestTimeout;
-                request1.ContentType = "text/json";
+                HttpWebRequest putRequest = (HttpWebRequest)WebRequest.Create(url + DeviceUrl + "/" + device.DeviceId );
+                putRequest.Proxy = null;
+                putRequest.Method = "PUT";
+                putRequest.Timeout = requestTimeout;
+                putRequest.ContentType = "text/json";
                 string json = JsonConvert.SerializeObject(device);
                 byte[] byteArray = Encoding.UTF8.GetBytes(json);
-                request1.ContentLength = byteArray.Length;
+                putRequest.ContentLength = byteArray.Length;
 
-                var dataStream = request1.GetRequestStream();
+                var dataStream = putRequest.GetRequestStream();
                 dataStream.Write(byteArray, 0, byteArray.Length);
                 dataStream.Close();
                 // The PUT counts as a success only with 204 No Content. Any other 2xx status, even
                 // 200, is treated as a failure.
-                using var response1 = (HttpWebResponse)request1.GetResponse();
-                if (response1.StatusCode != HttpStatusCode.NoContent)
+                using var putResponse = (HttpWebResponse)putRequest.GetResponse();
+                if (putResponse.StatusCode != HttpStatusCode.NoContent)
                 {
                     throw new Exception("Failed to assign hydrophone");
                 }
@@ -1034,14 +1034,14 @@ namespace TalnoZo.ApiProxy2
                 throw new Exception("No Hp assigned");
 
             int hpserial = (int)devices[0].HpSerial;
-            HttpWebRequest request1 = (HttpWebRequest)WebRequest.Create(url + HpCalibrationUrl + "/hydrophone/" + hpserial);
-            request1.Proxy = null;
-            request1.Method = "GET";
-            request1.Timeout = requestTimeout;
-            request1.ContentType = "text/json";
+            HttpWebRequest calRequest = (HttpWebRequest)WebRequest.Create(url + HpCalibrationUrl + "/hydrophone/" + hpserial);
+            calRequest.Proxy = null;
+            calRequest.Method = "GET";
+            calRequest.Timeout = requestTimeout;
+            calRequest.ContentType = "text/json";
 
-            using var streamReader1 = new StreamReader(((HttpWebResponse)request1.GetResponse()).GetResponseStream());
-            List<HpCalibration> hpcalibrations = JsonConvert.DeserializeObject<List<HpCalibration>>(streamReader1.ReadToEnd());
+            using var calReader = new StreamReader(((HttpWebResponse)calRequest.GetResponse()).GetResponseStream());
+            List<HpCalibration> hpcalibrations = JsonConvert.DeserializeObject<List<HpCalibration>>(calReader.ReadToEnd());
 
             // The messages here say "device" but refer to the calibration list of the assigned
             // hydrophone.
