@@ -175,7 +175,7 @@ namespace SudarHost
             short[] bufTemp;
 
             // WARNING - this is an arbitrary value based on the assumption that the channels for a given 
-            // SUDAR are the same size (see comment in SudarFile.ChunkHeadder for further details
+            // SUDAR are the same size (see comment in SudarFile.ChunkHeader for further details
             int[] offset = { 0, 1, 2, 3 }; // 4 is the current maximum number of channels of any of our devices
             // Previous sample of each channel, carried across blocks for integration.
             short[] lastChan = new short[4];
