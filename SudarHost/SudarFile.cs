@@ -97,8 +97,7 @@ namespace SudarHost
 			public static ChunkHeader Deserialise(Stream buf)
 			{
 				Serializer se = new Serializer(EndianMode.BIG_16BIT);
-				ChunkHeader c = se.Deserialize(typeof(ChunkHeader), buf) as ChunkHeader;
-				return c;
+				return se.Deserialize(typeof(ChunkHeader), buf) as ChunkHeader;
 			}
 
 		}
@@ -122,8 +121,7 @@ namespace SudarHost
 				// other value the 24-byte V1 header, before the id or CRC are checked.
 				Type t = (buf[1] == 0x6a) ? typeof(BlockHeaderV2) : typeof(BlockHeaderV1);
 				Serializer se = new Serializer(EndianMode.BIG_16BIT);
-				BlockHeader b = se.Deserialize(t, ms) as BlockHeader;
-				return b;
+				return se.Deserialize(t, ms) as BlockHeader;
 			}
 		}
 		
@@ -162,8 +160,7 @@ namespace SudarHost
 			public static BlockHeader Deserialise(Stream buf)
 			{
 				Serializer se = new Serializer(EndianMode.BIG_16BIT);
-				BlockHeader b = se.Deserialize(typeof(BlockHeaderV1), buf) as BlockHeader;
-				return b;
+				return se.Deserialize(typeof(BlockHeaderV1), buf) as BlockHeader;
 			}
 		}
 		#endregion
@@ -199,8 +196,7 @@ namespace SudarHost
 			public static BlockHeaderV2 Deserialise(Stream buf)
 			{
 				Serializer se = new Serializer(EndianMode.BIG_16BIT);
-				BlockHeaderV2 b = se.Deserialize(typeof(BlockHeaderV2), buf) as BlockHeaderV2;
-				return b;
+				return se.Deserialize(typeof(BlockHeaderV2), buf) as BlockHeaderV2;
 			}
 		}
 		#endregion
@@ -262,8 +258,7 @@ namespace SudarHost
 		public static ChunkHeader ReadChunkHeader(MemoryStream s)
 		{
 			Serializer se = new Serializer(EndianMode.BIG_16BIT);
-			ChunkHeader ch = se.Deserialize(typeof(ChunkHeader), s) as ChunkHeader;
-			return ch;
+			return se.Deserialize(typeof(ChunkHeader), s) as ChunkHeader;
 		}
 		
 		public static List<SudarFile> GetFileList(ISudarFileIO sudar, ProgressCallback progressCallback, bool thorough, bool useUtc)
@@ -451,7 +446,7 @@ namespace SudarHost
 					outFile.Write(buf, bh.HeaderLength, (int)bh.BlockLength - bh.HeaderLength);
 					blockOffset++;
 					TimeSpan ts = DateTime.Now - startTime;
-					double MbsPerSecond = (double)totalNoOfBytes/(ts.TotalSeconds * 1024 * 1024);
+					double MbsPerSecond = totalNoOfBytes/(ts.TotalSeconds * 1024 * 1024);
 					
 					percentSoFar = (int)(blockOffset * 100 / blocks);
 					

@@ -114,10 +114,10 @@ namespace SudarHost
             // codes.
             int nb = 0;
 
-            int k = (int)bufIn.ReadInt(2); // what kind of input this block is
+            int k = bufIn.ReadInt(2); // what kind of input this block is
             if (k == 0)
             { // function F 
-                nb = (int)bufIn.ReadInt(4); // first param of function F (count of zeros
+                nb = bufIn.ReadInt(4); // first param of function F (count of zeros
                 if (nb > 0)
                 {
                     // Field value f means f+1 bits per sample; 0 instead brings in a short block
@@ -127,18 +127,18 @@ namespace SudarHost
                 else // nb == 0
                 {
                     // A 6-bit count gives 1 to 64 samples and must not exceed block_length.
-                    int n = (int)bufIn.ReadInt(6) + 1; // count of samples
+                    int n = bufIn.ReadInt(6) + 1; // count of samples
                     if (n > block_length)
                     {
                         throw new Exception("bad block length");
                     }
                     count = n;
-                    k = (int)bufIn.ReadInt(2); // pick up a possible second parameter
+                    k = bufIn.ReadInt(2); // pick up a possible second parameter
                     if (k == 0)
                     { // second zero period is a parameter
                         // Width field of the short block, again stored as one less than the bit
                         // count.
-                        nb = (int)bufIn.ReadInt(4) + 1;
+                        nb = bufIn.ReadInt(4) + 1;
                     }
                 }
             }

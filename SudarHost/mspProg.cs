@@ -140,7 +140,7 @@ namespace SudarHost
             }
 
             for (int i = 0; i < fileName.Length; i++)
-                buf[j++] = (ushort)fileName[i];
+                buf[j++] = fileName[i];
 
             return write(MSP_FLASH_INFO_ADDR, buf);
         }

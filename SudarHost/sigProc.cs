@@ -48,7 +48,7 @@ namespace SudarHost
                     if (Math.Abs(newX - targetX) < deltaX)
                     {
                         bestX = newX;
-                        deltaX = (float)Math.Abs(newX - targetX);
+                        deltaX = Math.Abs(newX - targetX);
                         bestY = maxY;
                         // Peaks are met in rising x order, so once one lies past the target, no
                         // later peak can be closer.
