@@ -364,7 +364,7 @@ namespace SudarHost
    
     public class WavFileReader : FileStream 
     {
-        public uint subChunkSize;
+        public uint riffSize;
         public WavFmtBlock fmt;
         public uint samples;
         public uint bytesRead;
@@ -402,7 +402,7 @@ namespace SudarHost
             {
                 throw new WavFileBadFormatException();
             }
-            subChunkSize = (uint)ser.Deserialize(typeof(uint), this);
+            riffSize = (uint)ser.Deserialize(typeof(uint), this);
             if (ReadString(4) != "WAVE")
             {
                 throw new WavFileBadFormatException();
